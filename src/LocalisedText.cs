@@ -29,6 +29,12 @@ namespace YabbaDabbaDoo
 			{ "ydd_move_help", "Aim where it should go and attack to put it down. Scroll to turn it. Block or {key} to leave it." },
 			{ "ydd_moved", "Car moved" },
 			{ "ydd_move_cancelled", "Car left where it was" },
+			{ "piece_mm_flintstone_car_single", "YabbaDoo Single" },
+			{ "piece_mm_flintstone_car_single_desc", "A stone-age car for one. Room for the driver and nobody else." },
+			{ "piece_mm_flintstone_bike", "YabbaDoo Bike" },
+			{ "piece_mm_flintstone_bike_desc", "A stone-age bike on two stone rollers. Mind the hills." },
+			{ "ydd_ride_bike", "Ride" },
+			{ "ydd_bike_controls", "W: go (Shift: faster)   S: brake / reverse   A/D: lean and turn   Space: brake hard and lift the front   H: horn   E: get off" },
 		};
 
 		/// <summary>
