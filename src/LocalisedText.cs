@@ -34,7 +34,7 @@ namespace YabbaDabbaDoo
 			{ "piece_mm_flintstone_bike", "YabbaDoo Bike" },
 			{ "piece_mm_flintstone_bike_desc", "A stone-age bike on two stone rollers. Mind the hills." },
 			{ "ydd_ride_bike", "Ride" },
-			{ "ydd_bike_controls", "W: go (Shift: faster)   S: brake / reverse   A/D: lean and turn   Space: brake hard and lift the front   H: horn   E: get off" },
+			{ "ydd_bike_controls", "W: go (Shift: faster)   S: brake / reverse   A/D: lean and turn   Space: lift the front   H: horn   E: get off" },
 		};
 
 		/// <summary>

@@ -1142,9 +1142,6 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
 
         float scaled = contacts / (float)boulders;
 
-        // Smashing runs only with a wheel on the ground.
-        if (driving) Smash(forwardSpeed);
-
         float cruise = CruiseSpeed * (wadingAll ? WaterSpeed : 1f);
         float top = TopSpeed * (wadingAll ? WaterSpeed : 1f);
         float accel = GetSettings().Acceleration.Value;
@@ -1262,6 +1259,9 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         // The velocity is swung by this step's turn, less in a slide, so the ride travels along
         // its heading instead of only yawing.
         m_body.linearVelocity = Quaternion.AngleAxis(turning * Mathf.Rad2Deg * dt * traction, normal) * steady;
+
+        // Smashing runs only with a wheel on the ground, after the new velocity so its slowing stays.
+        if (driving) Smash(forwardSpeed);
     }
 
     // Breaks rocks, trees and bushes in front of the ride and runs over small creatures,

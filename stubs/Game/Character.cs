@@ -61,7 +61,7 @@ public class Character : MonoBehaviour
         return body != null ? body.bounds.center : transform.position + Vector3.up;
     }
 
-    // Takes the hit's total damage off the health; dies at zero.
+    // Takes the hit's total damage off the health; dies at zero, and the body goes as the game removes it.
     public void Damage(HitData hit)
     {
         if (m_dead || hit == null)
@@ -78,6 +78,7 @@ public class Character : MonoBehaviour
         {
             m_currentHealth = 0f;
             m_dead = true;
+            Destroy(gameObject);
         }
     }
 

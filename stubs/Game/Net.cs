@@ -44,8 +44,6 @@ public class ZDO
 
     public void SetPosition(Vector3 pos) => m_position = pos;
 
-    public Quaternion GetRotation() => m_rotation;
-
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     // String keys share the table with hash keys, as the game hashes its names.
@@ -151,9 +149,6 @@ public class ZNet : MonoBehaviour
         }
         return result;
     }
-
-    // Host-facing: every ZDO alive.
-    public static IEnumerable<ZDO> AllZDOs() => s_zdos.Values;
 
     internal static ZDO CreateZDO(Vector3 pos, Quaternion rot)
     {
@@ -321,15 +316,9 @@ public class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
 
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
 }
 

@@ -27,8 +27,6 @@ public static class Logger
 
     public static void LogInfo(object data) => Write("Info", data);
 
-    public static void LogDebug(object data) => Write("Debug", data);
-
     internal static void Clear()
     {
         lock (s_lines)

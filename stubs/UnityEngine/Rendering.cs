@@ -66,8 +66,6 @@ namespace UnityEngine
         }
 
         // Host-facing: what the last SetUVs(0, ...), SetColors and SetTriangles gave.
-        public Vector2[] uv => (Vector2[])m_uv.Clone();
-        public Color32[] colors32 => (Color32[])m_colors.Clone();
         public int[] triangles => (int[])m_triangles.Clone();
 
         public void MarkDynamic()

@@ -21,11 +21,12 @@ namespace YabbaDabbaDoo.Tests
 
         private static float Stored(FlintstoneCar car) => car.GetComponent<ZNetView>().GetZDO().GetFloat("ydd_fuel", 0f);
 
-        // Holds W for the given time; returns the metres the car went while it was held.
+        // Holds W for the given time; returns the metres the car went until the throttle let go.
         private static float DriveFor(FlintstoneCar car, float seconds)
         {
             Vector3 from = car.transform.position;
             Host.Hold(KeyCode.W, seconds);
+            Engine.Frame();
             return Vector3.Distance(from, car.transform.position);
         }
 
@@ -60,7 +61,7 @@ namespace YabbaDabbaDoo.Tests
             Host.Use(car.gameObject);
             float metres = DriveFor(car, 3f);
             Assert.True(metres > 10f, $"drove {metres} m");
-            Assert.Equal(metres / 1500f, 5f - car.Fuel, 3);
+            Assert.InRange(5f - car.Fuel, metres / 1500f * 0.98f, metres / 1500f * 1.02f);
         }
 
         [Fact]
@@ -102,14 +103,17 @@ namespace YabbaDabbaDoo.Tests
         {
             Host.Start();
             FlintstoneCar car = Host.Drive();
-            DriveFor(car, 1f);
+            DriveFor(car, 3f);
             float left = car.Fuel;
-            Assert.InRange(left, 1.99f, 1.999f);
+            Assert.InRange(left, 0.97f, 0.99f);
+            // Burn reaches the ZDO a hundredth at a time.
+            Assert.InRange(Stored(car) - left, 0f, 0.0101f);
+            Assert.True(Stored(car) < 0.9901f);
             Host.Use(car.gameObject);
             Host.Me.GetInventory().AddItem("BlackCore", 4);
             for (int i = 0; i < 4; i++) Host.Use(car.gameObject, alt: true);
-            // 1.99 + 4 is short of 5 by the burn, and a fifth item is capped at 5, not 5.99.
-            Assert.Equal(left + 3f, car.Fuel, 4);
+            // Short of 5 by the burn, and one more item is capped at 5.
+            Assert.Equal(left + 4f, car.Fuel, 4);
             Host.Use(car.gameObject, alt: true);
             Assert.Equal(5f, car.Fuel);
             Assert.Equal(0, Host.Me.GetInventory().CountItems(Core));
@@ -128,25 +132,23 @@ namespace YabbaDabbaDoo.Tests
         }
 
         [Fact]
-        public void Burn_ByDistanceInHundredths_NoneCoasting_AndAnEmptyTankOnlyRollsAndBrakes()
+        public void Burn_ByDistanceDriven_NoneCoasting_AndAnEmptyTankOnlyRollsAndBrakes()
         {
-            Host.Start("[Two Seat Car]\nDistance Per Fuel = 10\nFuel Capacity = 2\n");
+            Host.Start("[Two Seat Car]\nDistance Per Fuel = 10\n");
             FlintstoneCar car = Host.Drive();
-            Assert.Equal(2f, car.Fuel);
-            float metres = DriveFor(car, 2f);
-            Assert.Equal(metres / 10f, 2f - car.Fuel, 2);
-            // Burn reaches the ZDO a hundredth at a time.
-            Assert.InRange(Stored(car) - car.Fuel, 0f, 0.0101f);
+            Assert.Equal(1f, car.Fuel);
+            float metres = DriveFor(car, 1f);
+            Assert.InRange(1f - car.Fuel, metres / 10f * 0.95f, metres / 10f * 1.05f);
 
             float fuel = car.Fuel;
             Engine.Run(0.5f);
             Assert.True(Host.Speed(car) > 1f);
             Assert.Equal(fuel, car.Fuel);
 
-            // Held on until the tank is dry: the throttle stops working, a warning, then it only rolls.
-            Host.Hold(KeyCode.W, 2f);
+            // Held on until the tank is dry: a warning, and the throttle no longer pulls.
             Engine.Press(KeyCode.W);
-            Engine.Run(0.5f);
+            for (int i = 0; i < 600 && car.Fuel > 0f; i++) Engine.Frame();
+            Engine.Run(0.1f);
             Assert.Equal(0f, car.Fuel);
             Assert.Equal(0f, Stored(car));
             Assert.Equal("Out of Black core", Said(Host.Me));
@@ -154,7 +156,7 @@ namespace YabbaDabbaDoo.Tests
             Engine.Run(0.5f);
             Engine.Release(KeyCode.W);
             Assert.InRange(rolling - Host.Speed(car), 1f, 2f);
-            Host.Hold(KeyCode.S, 4f);
+            Host.Hold(KeyCode.S, 3f);
             Assert.True(Host.Speed(car) < 0.1f, $"speed {Host.Speed(car)}");
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -29,10 +30,17 @@ namespace YabbaDabbaDoo.Tests
             Engine.Reset();
             World.Reset();
             Chainloader.Reset();
+            // A new game is a new process: the last one's file watchers go with it.
+            var watchers = (List<FileSystemWatcher>)Static(typeof(FileWatcher), "Watchers");
+            watchers.ForEach(watcher => watcher.Dispose());
+            watchers.Clear();
             // The add-on's caches of the game's prefabs outlive a world, as the prefabs do in the game.
             ((IDictionary)Static(typeof(FlintstoneCar), "s_fuelItems")).Clear();
-            typeof(PieceAssets).GetField("s_built", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            typeof(CarSplash).GetField("s_looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            ((IDictionary)Static(typeof(CarSound), "s_recordedHorns")).Clear();
+            SetStatic(typeof(PieceAssets), "s_built", false);
+            SetStatic(typeof(CarSplash), "s_looked", false);
+            // The game's clock never goes back; a new world's does.
+            SetStatic(typeof(CarMover), "s_quietUntil", 0f);
             string root = Path.Combine(Path.GetTempPath(), "ydd-tests", Guid.NewGuid().ToString("N"));
             PluginFolder = Path.Combine(root, "plugins");
             ConfigFolder = Path.Combine(root, "config");
@@ -57,6 +65,9 @@ namespace YabbaDabbaDoo.Tests
 
         private static object Static(Type type, string name) =>
             type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        private static void SetStatic(Type type, string name, object value) =>
+            type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
 
         internal static Player Me => Player.m_localPlayer;
 
