@@ -24,7 +24,7 @@ public static class Chainloader
 
     /// <summary>
     /// Loads every .dll under the folder (an assembly already loaded by name is used as it is; the
-    /// stand-ins' own assembly is skipped) and starts each plug-in class in it, dependencies first.
+    /// stand-ins' own assembly is skipped) and starts each plug-in class in it.
     /// </summary>
     public static List<PluginInfo> LoadPlugins(string pluginFolder, string configFolder)
     {
@@ -47,23 +47,12 @@ public static class Chainloader
         }
 
         var loaded = new List<PluginInfo>();
-        // Each pass starts the plug-ins whose dependencies found here have started; what is left
-        // after a pass that started nothing (a cycle) starts in file order.
-        while (found.Count > 0)
+        foreach (var item in found)
         {
-            var ready = found.Where(f => Dependencies(f.type).All(d => PluginInfos.ContainsKey(d) || !found.Any(o => Guid(o.type) == d))).ToList();
-            if (ready.Count == 0)
+            PluginInfo info = LoadPlugin(item.type, item.location, configFolder);
+            if (info != null)
             {
-                ready = found.ToList();
-            }
-            foreach (var item in ready)
-            {
-                found.Remove(item);
-                PluginInfo info = LoadPlugin(item.type, item.location, configFolder);
-                if (info != null)
-                {
-                    loaded.Add(info);
-                }
+                loaded.Add(info);
             }
         }
         return loaded;
@@ -189,8 +178,4 @@ public static class Chainloader
         }
         return types.Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
     }
-
-    private static string Guid(Type type) => type.GetCustomAttribute<BepInPlugin>().GUID;
-
-    private static IEnumerable<string> Dependencies(Type type) => type.GetCustomAttributes<BepInDependency>().Select(d => d.DependencyGUID);
 }

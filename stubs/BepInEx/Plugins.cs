@@ -24,28 +24,6 @@ public class BepInPlugin : Attribute
     public Version Version { get; }
 }
 
-/// <summary>Whether a plug-in needs another one, or only loads after it when it is there.</summary>
-[Flags]
-public enum DependencyFlags
-{
-    HardDependency = 1,
-    SoftDependency = 2,
-}
-
-/// <summary>Marks a plug-in class as loading after the plug-in with the given id.</summary>
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public class BepInDependency : Attribute
-{
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-    {
-        this.DependencyGUID = DependencyGUID;
-        this.Flags = Flags;
-    }
-
-    public string DependencyGUID { get; }
-    public DependencyFlags Flags { get; }
-}
-
 /// <summary>A loaded plug-in: its attribute, its instance and the file it came from.</summary>
 public class PluginInfo
 {

@@ -107,13 +107,7 @@ public class Player : Humanoid
     public bool m_inInterior;
     public bool m_placeMode;
     public bool m_intro;
-    // What SetControls was last handed (after any patch), for the host.
-    public bool m_attack;
-    public bool m_attackHold;
-    public bool m_secondaryAttack;
-    public bool m_block;
-    public bool m_blockHold;
-    public bool m_jump;
+    // How often SetControls was handed an attack or a block (after any patch), for the host.
     public int m_attacks;
     public int m_blocks;
     // Every message this player was shown (localized).
@@ -241,12 +235,6 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun)
     {
-        m_attack = attack;
-        m_attackHold = attackHold;
-        m_secondaryAttack = secondaryAttack;
-        m_block = block;
-        m_blockHold = blockHold;
-        m_jump = jump;
         if (attack)
         {
             m_attacks++;

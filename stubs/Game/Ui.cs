@@ -17,7 +17,6 @@ public class MessageHud : MonoBehaviour
     public TMP_Text m_messageText;
     // Host-readable: every message shown, localized, with its type.
     public List<(MessageType type, string text)> m_messages = new List<(MessageType type, string text)>();
-    public string m_centerText = "";
 
     private void Awake()
     {
@@ -42,16 +41,9 @@ public class MessageHud : MonoBehaviour
     {
         string shown = Localization.instance != null ? Localization.instance.Localize(text) : text;
         m_messages.Add((type, shown));
-        if (type == MessageType.TopLeft)
+        if (type == MessageType.TopLeft && m_messageText != null)
         {
-            if (m_messageText != null)
-            {
-                m_messageText.text = shown;
-            }
-        }
-        else
-        {
-            m_centerText = shown;
+            m_messageText.text = shown;
         }
     }
 }

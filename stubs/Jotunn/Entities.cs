@@ -117,7 +117,6 @@ public class CustomPiece
     public CustomPiece(GameObject prefab, bool fixReference, PieceConfig config)
     {
         PiecePrefab = prefab;
-        FixReference = fixReference;
         Config = config ?? new PieceConfig();
         Piece = prefab != null ? prefab.GetComponent<Piece>() ?? prefab.AddComponent<Piece>() : null;
         if (Piece != null)
@@ -135,7 +134,6 @@ public class CustomPiece
 
     public GameObject PiecePrefab { get; }
     public Piece Piece { get; }
-    public bool FixReference { get; }
     internal PieceConfig Config { get; }
 
     // Resolves the cost and station against the game's items and prefabs, and puts the prefab in its piece table and in ZNetScene.

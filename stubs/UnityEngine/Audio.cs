@@ -83,9 +83,6 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        // Host-facing: how many times Play started the clip.
-        public int PlayCount { get; private set; }
-
         public AudioClip clip
         {
             get => m_clip;
@@ -154,7 +151,6 @@ namespace UnityEngine
             {
                 m_startPos = 0f;
             }
-            PlayCount++;
             m_playing = true;
             m_startTime = Time.time;
         }

@@ -436,9 +436,6 @@ namespace UnityEngine
             }
         }
 
-        // Host-facing: how many times Apply was called.
-        public int AppliedCount { get; private set; }
-
         public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
 
         public void SetPixels32(Color32[] colors)
@@ -452,7 +449,10 @@ namespace UnityEngine
         // Host-facing: a pixel, row y from the bottom.
         public Color GetPixel(int x, int y) => m_pixels[y * width + x];
 
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => AppliedCount++;
+        // The pixels are held as set; there is no graphics card to upload them to.
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
+        {
+        }
     }
 
     public class Light : Behaviour

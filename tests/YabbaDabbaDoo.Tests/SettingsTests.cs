@@ -101,11 +101,12 @@ namespace YabbaDabbaDoo.Tests
         [Fact]
         public void AnEditedTranslationFile_IsReadAgainWhileTheGameRuns()
         {
-            Host.Start();
+            Host.Start(plugin: folder => Directory.CreateDirectory(Path.Combine(folder, "Translations", "German")));
             World.SetLanguage("German");
-            string german = Path.Combine(Host.PluginFolder, "Translations", "German");
-            Directory.CreateDirectory(german);
-            File.WriteAllText(Path.Combine(german, "YabbaDabbaDoo.json"), "{ \"ydd_drive\": \"Fahren\" }");
+            // Saved the way an editor does: written aside, then moved in whole.
+            string saved = Path.Combine(Host.PluginFolder, "German.json");
+            File.WriteAllText(saved, "{ \"ydd_drive\": \"Fahren\" }");
+            File.Move(saved, Path.Combine(Host.PluginFolder, "Translations", "German", "YabbaDabbaDoo.json"));
 
             Stopwatch wait = Stopwatch.StartNew();
             while (Localization.instance.Localize("$ydd_drive") != "Fahren" && wait.ElapsedMilliseconds < 5000)
