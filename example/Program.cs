@@ -25,7 +25,7 @@ foreach (GameObject prefab in World.PieceTable("_HammerPieceTable").m_pieces)
 }
 
 Player player = Player.m_localPlayer;
-GameObject car = World.Build("mm_flintstone_car", player.transform.position + player.transform.right * 2f, player.transform.rotation);
+GameObject car = World.Build("mm_flintstone_car", player.transform.position + player.transform.forward * 3f, player.transform.rotation);
 Engine.Run(1f);
 World.Look(car);
 System.Console.WriteLine("Hover: " + World.HoverText().Replace("\n", " | "));
