@@ -11,8 +11,6 @@ public static class World
     public static Camera MainCamera { get; private set; }
     public static PlayerProfile Profile { get; private set; }
     public static GameObject Ground { get; private set; }
-    // While true the camera sits at the local player's eye each frame.
-    public static bool CameraFollows = true;
 
     private static GameObject s_prefabRoot;
     private static readonly Dictionary<string, PieceTable> s_tables = new Dictionary<string, PieceTable>();
@@ -74,7 +72,6 @@ public static class World
         MainCamera = null;
         Profile = null;
         Ground = null;
-        CameraFollows = true;
         s_prefabRoot = null;
         s_tables.Clear();
         s_aim = null;
@@ -369,15 +366,12 @@ public static class World
             return;
         }
         Transform camera = MainCamera.transform;
-        if (CameraFollows)
-        {
-            camera.position = player.transform.position + Vector3.up * EyeHeight;
-        }
+        camera.position = player.transform.position + Vector3.up * EyeHeight;
         if (s_aim.HasValue && (s_aim.Value - camera.position).sqrMagnitude > 1e-6f)
         {
             camera.rotation = Quaternion.LookRotation(s_aim.Value - camera.position);
         }
-        else if (CameraFollows && !s_aim.HasValue)
+        else if (!s_aim.HasValue)
         {
             camera.rotation = player.transform.rotation;
         }
