@@ -82,9 +82,9 @@ internal static class SpeedometerHud
 
         try
         {
-            // Cruise is capped at run speed so the band can never end before it starts.
-            var cruise = ToUnits(Mathf.Min(MainConfig.cruiseSpeed.Value, MainConfig.runSpeed.Value));
-            var ahead = ToUnits(MainConfig.runSpeed.Value);
+            // The ridden vehicle's own speeds; cruise is capped at run speed so the band can never end before it starts.
+            var cruise = ToUnits(Mathf.Min(car.CruiseSpeed, car.TopSpeed));
+            var ahead = ToUnits(car.TopSpeed);
 
             // A number every 10 (20 on faster dials), with four divisions between numbers.
             var step = ahead <= 60f ? 10 : 20;

@@ -110,19 +110,11 @@ public static class Chainloader
         Jotunn.Managers.PrefabManager.ResetAll();
     }
 
-    // The info the plug-in being constructed gets; a plug-in made outside the loader gets one of its own.
-    internal static PluginInfo TakeLoading(Type pluginType)
+    // The info the plug-in being constructed gets.
+    internal static PluginInfo TakeLoading()
     {
         PluginInfo info = s_loading;
         s_loading = null;
-        if (info != null)
-        {
-            return info;
-        }
-        BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>()
-            ?? throw new InvalidOperationException(pluginType + " has no [BepInPlugin] attribute.");
-        info = new PluginInfo { Metadata = metadata, Location = pluginType.Assembly.Location };
-        PluginInfos.TryAdd(metadata.GUID, info);
         return info;
     }
 

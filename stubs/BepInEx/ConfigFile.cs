@@ -16,21 +16,13 @@ public class ConfigFile
     // True while values come from the file text: they change without saving the file.
     private bool _loading;
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-    {
-    }
-
-    internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin owner)
+    internal ConfigFile(string configPath, BepInPlugin owner)
     {
         ConfigFilePath = Path.GetFullPath(configPath);
         _owner = owner;
         if (File.Exists(ConfigFilePath))
         {
             Reload();
-        }
-        else if (saveOnInit)
-        {
-            Save();
         }
     }
 
@@ -164,12 +156,9 @@ public class ConfigFile
         lock (_lock)
         {
             var text = new StringBuilder();
-            if (_owner != null)
-            {
-                text.AppendLine("## Settings file was created by plugin " + _owner.Name + " v" + _owner.Version);
-                text.AppendLine("## Plugin GUID: " + _owner.GUID);
-                text.AppendLine();
-            }
+            text.AppendLine("## Settings file was created by plugin " + _owner.Name + " v" + _owner.Version);
+            text.AppendLine("## Plugin GUID: " + _owner.GUID);
+            text.AppendLine();
             IEnumerable<string> sections = _entries.Select(e => e.Definition.Section)
                 .Concat(OrphanedEntries.Keys.Select(d => d.Section))
                 .Distinct()

@@ -42,10 +42,10 @@ public abstract class BaseUnityPlugin : MonoBehaviour
 {
     protected BaseUnityPlugin()
     {
-        PluginInfo info = Chainloader.TakeLoading(GetType());
+        PluginInfo info = Chainloader.TakeLoading();
         info.Instance = this;
         Info = info;
-        Config = new ConfigFile(Path.Combine(Chainloader.ConfigFolder, info.Metadata.GUID + ".cfg"), false, info.Metadata);
+        Config = new ConfigFile(Path.Combine(Chainloader.ConfigFolder, info.Metadata.GUID + ".cfg"), info.Metadata);
     }
 
     public PluginInfo Info { get; }

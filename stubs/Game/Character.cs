@@ -7,7 +7,6 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 // Something the player can use with the use key or with an item from the hotbar.
@@ -22,8 +21,6 @@ public interface IDoodadController
 {
     void OnUseStop(Player player);
     void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
-    Component GetControlledComponent();
-    Vector3 GetPosition();
     bool IsValid();
 }
 
@@ -116,7 +113,6 @@ public class Player : Humanoid
     private bool m_attached;
     private Transform m_attachPoint;
     private Vector3 m_detachOffset;
-    private GameObject m_attachColliderRoot;
     private IDoodadController m_doodadController;
     private GameObject m_hovering;
     private ZNetView m_nview;
@@ -207,7 +203,6 @@ public class Player : Humanoid
         m_attached = true;
         m_attachPoint = attachPoint;
         m_detachOffset = detachOffset;
-        m_attachColliderRoot = colliderRoot;
         transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
     }
 
@@ -225,7 +220,6 @@ public class Player : Humanoid
         }
         m_attached = false;
         m_attachPoint = null;
-        m_attachColliderRoot = null;
     }
 
     public bool IsAttached() => m_attached;

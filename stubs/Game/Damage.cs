@@ -36,10 +36,8 @@ public interface IDestructible
 // What a Destructible is.
 public enum DestructibleType
 {
-    None,
     Default,
-    Tree,
-    Character
+    Tree
 }
 
 // Shared by the breakable things: health, the hits taken (host-readable), destroyed at zero health.

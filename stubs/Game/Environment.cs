@@ -51,8 +51,6 @@ public class PrivateArea : MonoBehaviour
 
 public enum LiquidType
 {
-    Water,
-    Tar,
     All = 10
 }
 
@@ -105,32 +103,16 @@ public class Utils
     }
 }
 
-// Per-object material overrides; the stand-in records them.
+// Per-object material overrides; nothing here draws, so they are not kept.
 public class MaterialMan
 {
     public static MaterialMan instance;
 
-    // Host-readable: the values set per object and property id.
-    public Dictionary<GameObject, Dictionary<int, Color>> m_values = new Dictionary<GameObject, Dictionary<int, Color>>();
-
     public void SetValue(GameObject go, int nameID, Color value, bool instant)
     {
-        if (!m_values.TryGetValue(go, out Dictionary<int, Color> values))
-        {
-            m_values[go] = values = new Dictionary<int, Color>();
-        }
-        values[nameID] = value;
     }
 
     public void ResetValue(GameObject go, int nameID)
     {
-        if (m_values.TryGetValue(go, out Dictionary<int, Color> values))
-        {
-            values.Remove(nameID);
-            if (values.Count == 0)
-            {
-                m_values.Remove(go);
-            }
-        }
     }
 }

@@ -26,7 +26,6 @@ public class ZDO
     public ZDOID m_uid;
     private long m_owner;
     private Vector3 m_position;
-    private Quaternion m_rotation = Quaternion.identity;
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
     public ZDO(ZDOID uid, long owner)
@@ -44,27 +43,21 @@ public class ZDO
 
     public void SetPosition(Vector3 pos) => m_position = pos;
 
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
+    // The rotation is not kept: nothing here reads it back.
+    public void SetRotation(Quaternion rot)
+    {
+    }
 
     // String keys share the table with hash keys, as the game hashes its names.
     public void Set(string name, float value) => m_values[ZNet.Hash(name)] = value;
-    public void Set(string name, int value) => m_values[ZNet.Hash(name)] = value;
     public void Set(string name, long value) => m_values[ZNet.Hash(name)] = value;
     public void Set(string name, bool value) => m_values[ZNet.Hash(name)] = value;
-    public void Set(string name, string value) => m_values[ZNet.Hash(name)] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, bool value) => m_values[hash] = value;
     public void Set(int hash, byte[] value) => m_values[hash] = value;
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(ZNet.Hash(name), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(ZNet.Hash(name), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(ZNet.Hash(name), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(ZNet.Hash(name), defaultValue);
-
-    public string GetString(string name, string defaultValue = "") =>
-        m_values.TryGetValue(ZNet.Hash(name), out object v) && v is string s ? s : defaultValue;
 
     public float GetFloat(int hash, float defaultValue = 0f) =>
         m_values.TryGetValue(hash, out object v) && v is float f ? f : defaultValue;
@@ -144,17 +137,15 @@ public class ZNet : MonoBehaviour
             if (view == null || !view.IsValid()) continue;
             ZDO zdo = view.GetZDO();
             zdo.SetPosition(player.transform.position);
-            zdo.SetRotation(player.transform.rotation);
             result.Add(zdo);
         }
         return result;
     }
 
-    internal static ZDO CreateZDO(Vector3 pos, Quaternion rot)
+    internal static ZDO CreateZDO(Vector3 pos)
     {
         ZDO zdo = new ZDO(new ZDOID(s_currentUid, s_nextId++), s_currentUid);
         zdo.SetPosition(pos);
-        zdo.SetRotation(rot);
         s_zdos[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -208,7 +199,7 @@ public class ZNetView : MonoBehaviour
     private void Init()
     {
         if (m_zdo == null && this != null && gameObject.activeInHierarchy)
-            m_zdo = ZNet.CreateZDO(transform.position, transform.rotation);
+            m_zdo = ZNet.CreateZDO(transform.position);
     }
 
     public bool IsValid()
@@ -238,9 +229,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register<T, U>(string name, Action<long, T, U> f) =>
         m_rpcs[name] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1));
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_rpcs[name] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1), Arg<V>(a, 2));
 
     // To the owner: the handler runs at once, as the owner, with the caller's id as sender.
     public void InvokeRPC(string method, params object[] parameters)
@@ -272,7 +260,7 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-// Keeps the owner's transform in its ZDO.
+// Keeps the owner's position in its ZDO.
 public class ZSyncTransform : MonoBehaviour
 {
     public bool m_syncPosition = true;
@@ -284,7 +272,6 @@ public class ZSyncTransform : MonoBehaviour
         ZNetView view = GetComponent<ZNetView>();
         if (view == null || !view.IsOwner()) return;
         if (m_syncPosition) view.GetZDO().SetPosition(transform.position);
-        if (m_syncRotation) view.GetZDO().SetRotation(transform.rotation);
     }
 }
 

@@ -6,7 +6,6 @@ public class PlayerProfile
 {
     // Host-readable.
     public Vector3 m_logoutPoint;
-    public bool m_haveLogoutPoint;
 
     // The local player's position, taken on logout.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -22,6 +21,5 @@ public class PlayerProfile
     public void SetLogoutPoint(Vector3 point)
     {
         m_logoutPoint = point;
-        m_haveLogoutPoint = true;
     }
 }

@@ -53,9 +53,6 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     internal static bool s_userHidden;
-    internal static bool s_inRadial;
-    // Host-readable: how often the piece selection was closed.
-    public static int s_pieceSelectionHidden;
 
     private void Awake()
     {
@@ -71,46 +68,30 @@ public class Hud : MonoBehaviour
     }
 
     public static bool IsUserHidden() => s_userHidden;
-    public static bool InRadial() => s_inRadial;
+    // The radial piece menu is never open here.
+    public static bool InRadial() => false;
 
     public static void HidePieceSelection()
     {
-        s_pieceSelectionHidden++;
-        s_inRadial = false;
     }
 }
 
+// The chat, the console, the text input, the store and the map are never open here.
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    internal bool m_focus;
 
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
-    public bool HasFocus() => m_focus;
+    public bool HasFocus() => false;
 }
 
 public class Console
 {
-    internal static bool s_visible;
-    public static bool IsVisible() => s_visible;
+    public static bool IsVisible() => false;
 }
 
 public class TextInput
 {
-    internal static bool s_visible;
-    public static bool IsVisible() => s_visible;
+    public static bool IsVisible() => false;
 }
 
 public class Menu
@@ -127,12 +108,10 @@ public class InventoryGui
 
 public class StoreGui
 {
-    internal static bool s_visible;
-    public static bool IsVisible() => s_visible;
+    public static bool IsVisible() => false;
 }
 
 public class Minimap
 {
-    internal static bool s_open;
-    public static bool IsOpen() => s_open;
+    public static bool IsOpen() => false;
 }

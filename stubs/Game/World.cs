@@ -56,15 +56,8 @@ public static class World
         MessageHud.instance = null;
         Hud.instance = null;
         Hud.s_userHidden = false;
-        Hud.s_inRadial = false;
-        Hud.s_pieceSelectionHidden = 0;
-        Chat.instance = null;
-        Console.s_visible = false;
-        TextInput.s_visible = false;
         Menu.s_visible = false;
         InventoryGui.s_visible = false;
-        StoreGui.s_visible = false;
-        Minimap.s_open = false;
         EnvMan.s_daylight = true;
         Floating.s_waterLevel = -10000f;
         Location.s_noBuild.Clear();
@@ -154,7 +147,6 @@ public static class World
         GameObject hud = new GameObject("Hud");
         hud.AddComponent<MessageHud>();
         hud.AddComponent<Hud>();
-        hud.AddComponent<Chat>();
 
         Ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
         Ground.AddComponent<TerrainCollider>();
@@ -402,20 +394,14 @@ public static class World
         }
     }
 
-    // Opens or closes a UI by name: Menu, InventoryGui, Console, TextInput, StoreGui, Minimap, Chat, HudHidden, Radial.
+    // Opens or closes a UI by name: Menu, InventoryGui, HudHidden.
     public static void SetUi(string name, bool open)
     {
         switch (name)
         {
             case "Menu": Menu.s_visible = open; break;
             case "InventoryGui": InventoryGui.s_visible = open; break;
-            case "Console": Console.s_visible = open; break;
-            case "TextInput": TextInput.s_visible = open; break;
-            case "StoreGui": StoreGui.s_visible = open; break;
-            case "Minimap": Minimap.s_open = open; break;
-            case "Chat": if (Chat.instance != null) Chat.instance.m_focus = open; break;
             case "HudHidden": Hud.s_userHidden = open; break;
-            case "Radial": Hud.s_inRadial = open; break;
             default: throw new ArgumentException("Unknown UI: " + name);
         }
     }

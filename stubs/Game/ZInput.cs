@@ -12,9 +12,6 @@ public class ZInput
             case "Jump": return KeyCode.Space;
             case "Attack": return KeyCode.Mouse0;
             case "Block": return KeyCode.Mouse1;
-            case "Use": return KeyCode.E;
-            case "Run": return KeyCode.LeftShift;
-            case "AltPlace": return KeyCode.LeftShift;
             default: return KeyCode.None;
         }
     }

@@ -22,7 +22,7 @@ public class CustomLocalization
         }
     }
 
-    /// <summary>Adds or replaces one word; the game's table gets it too when it is the word the game shows.</summary>
+    /// <summary>Adds or replaces one word; the game's table gets the words when the game's localisation is set up.</summary>
     public void AddTranslation(string language, string key, string value)
     {
         lock (_lock)
@@ -33,16 +33,6 @@ public class CustomLocalization
                 _languages[language] = words;
             }
             words[key] = value;
-        }
-        Localization game = Localization.instance;
-        if (game != null)
-        {
-            string selected = game.GetSelectedLanguage();
-            // An English word stands only where the selected language has none.
-            if (language == selected || (language == "English" && !Contains(selected, key)))
-            {
-                game.AddWord(key, value);
-            }
         }
     }
 

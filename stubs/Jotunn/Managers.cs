@@ -205,31 +205,23 @@ public class AssetManager
     internal static void Reset() => s_instance = null;
 }
 
-/// <summary>Tells plug-ins that the server's settings arrived (the host raises it with Synchronize).</summary>
+/// <summary>Tells plug-ins that the server's settings arrived (one process has no server, so it is never raised).</summary>
 public class SynchronizationManager
 {
     private static SynchronizationManager s_instance;
 
     public static SynchronizationManager Instance => s_instance ??= new SynchronizationManager();
 
-    public event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
-
-    /// <summary>Host-facing: the server's settings have been received.</summary>
-    public static void Synchronize(bool initialSynchronization = false)
+    public event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized
     {
-        Instance.OnConfigurationSynchronized?.Invoke(Instance, new ConfigurationSynchronizationEventArgs(initialSynchronization));
+        add { }
+        remove { }
     }
 
     internal static void Reset() => s_instance = null;
 }
 
-/// <summary>Whether this was the first synchronization after connecting.</summary>
+/// <summary>The synchronization event's arguments.</summary>
 public class ConfigurationSynchronizationEventArgs : EventArgs
 {
-    public ConfigurationSynchronizationEventArgs(bool initialSynchronization)
-    {
-        InitialSynchronization = initialSynchronization;
-    }
-
-    public bool InitialSynchronization { get; }
 }

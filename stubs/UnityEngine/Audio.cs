@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's audio: clips holding their samples, sources holding what would be heard, mixer groups.
+// Stand-in for the Unity engine's audio: clips with their length, sources holding what would be heard, mixer groups.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -17,18 +17,12 @@ namespace UnityEngine
         Linear
     }
 
-    // A clip: its samples (interleaved by channel) are held for the host.
+    // A clip: its length; the samples are not kept, as nothing here plays them.
     public class AudioClip : Object
     {
-        private float[] m_samples = new float[0];
-
         public int lengthSamples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)lengthSamples / frequency : 0f;
-
-        // Host-facing: every sample of the clip.
-        public float[] Samples => m_samples;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -36,28 +30,12 @@ namespace UnityEngine
             {
                 name = name,
                 lengthSamples = lengthSamples,
-                channels = channels,
-                frequency = frequency,
-                m_samples = new float[lengthSamples * channels]
+                frequency = frequency
             };
         }
 
-        // Copies data in from offsetSamples (src/ calls it by reflection).
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0)
-            {
-                return false;
-            }
-            int start = offsetSamples * channels;
-            int count = Math.Min(data.Length, m_samples.Length - start);
-            if (count < 0)
-            {
-                return false;
-            }
-            Array.Copy(data, 0, m_samples, start, count);
-            return true;
-        }
+        // Takes the samples from offsetSamples (src/ calls it by reflection).
+        public bool SetData(float[] data, int offsetSamples) => data != null && offsetSamples >= 0;
     }
 
     // A source holds what it is set to play; its play head follows Time.time, so a clip

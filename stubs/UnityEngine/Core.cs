@@ -113,11 +113,6 @@ namespace UnityEngine
             m_destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Cloner.Clone(original, null, false, Vector3.zero, Quaternion.identity);
-        }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return Cloner.Clone(original, null, true, position, rotation);
@@ -719,13 +714,10 @@ namespace UnityEngine
     public enum KeyCode
     {
         None,
-        Backspace, Tab, Return, Escape, Space, Delete, Insert, Home, End, PageUp, PageDown,
-        UpArrow, DownArrow, RightArrow, LeftArrow,
-        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt,
-        Mouse0, Mouse1, Mouse2,
+        Space,
+        A, D, E, G, H, S, U, W,
+        LeftShift,
+        Mouse0, Mouse1,
     }
 }
 
@@ -734,7 +726,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
     }
 
     public enum GraphicsDeviceType

@@ -61,15 +61,13 @@ namespace UnityEngine
 
     public static class GUI
     {
-        // One thing drawn: a texture or a label, with the colour and matrix in force.
+        // One thing drawn: a texture or a label, with the matrix in force.
         public sealed class DrawnItem
         {
             public string Kind;        // "texture" or "label"
             public Rect Rect;
             public string Text;
             public Texture Texture;
-            public GUIStyle Style;
-            public Color Color;
             public Matrix4x4 Matrix;
 
             // The matrix's turn about the screen's z axis, in degrees (clockwise on screen).
@@ -103,57 +101,22 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image)
         {
-            Record("texture", position, null, image, null);
+            Record("texture", position, null, image);
         }
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
-            Record("texture", position, null, image, null);
+            Record("texture", position, null, image);
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            Record("label", position, text, null, style);
+            Record("label", position, text, null);
         }
 
-        private static void Record(string kind, Rect rect, string text, Texture texture, GUIStyle style)
+        private static void Record(string kind, Rect rect, string text, Texture texture)
         {
-            Drawn.Add(new DrawnItem { Kind = kind, Rect = rect, Text = text, Texture = texture, Style = style, Color = color, Matrix = matrix });
-        }
-
-        internal static Matrix4x4 Multiply(Matrix4x4 a, Matrix4x4 b)
-        {
-            float[,] x = ToArray(a);
-            float[,] y = ToArray(b);
-            float[,] r = new float[4, 4];
-            for (int i = 0; i < 4; i++)
-            {
-                for (int j = 0; j < 4; j++)
-                {
-                    for (int k = 0; k < 4; k++)
-                    {
-                        r[i, j] += x[i, k] * y[k, j];
-                    }
-                }
-            }
-            return new Matrix4x4
-            {
-                m00 = r[0, 0], m01 = r[0, 1], m02 = r[0, 2], m03 = r[0, 3],
-                m10 = r[1, 0], m11 = r[1, 1], m12 = r[1, 2], m13 = r[1, 3],
-                m20 = r[2, 0], m21 = r[2, 1], m22 = r[2, 2], m23 = r[2, 3],
-                m30 = r[3, 0], m31 = r[3, 1], m32 = r[3, 2], m33 = r[3, 3]
-            };
-        }
-
-        private static float[,] ToArray(Matrix4x4 m)
-        {
-            return new float[,]
-            {
-                { m.m00, m.m01, m.m02, m.m03 },
-                { m.m10, m.m11, m.m12, m.m13 },
-                { m.m20, m.m21, m.m22, m.m23 },
-                { m.m30, m.m31, m.m32, m.m33 }
-            };
+            Drawn.Add(new DrawnItem { Kind = kind, Rect = rect, Text = text, Texture = texture, Matrix = matrix });
         }
     }
 
@@ -165,18 +128,19 @@ namespace UnityEngine
             float rad = angle * Mathf.Deg2Rad;
             float c = (float)Math.Cos(rad);
             float s = (float)Math.Sin(rad);
-            Matrix4x4 to = Matrix4x4.identity;
-            to.m03 = pivotPoint.x;
-            to.m13 = pivotPoint.y;
-            Matrix4x4 back = Matrix4x4.identity;
-            back.m03 = -pivotPoint.x;
-            back.m13 = -pivotPoint.y;
-            Matrix4x4 turn = Matrix4x4.identity;
-            turn.m00 = c;
-            turn.m01 = -s;
-            turn.m10 = s;
-            turn.m11 = c;
-            GUI.matrix = GUI.Multiply(GUI.Multiply(GUI.Multiply(to, turn), back), GUI.matrix);
+            // The turn about the pivot, put in front of the matrix in force: only its first two rows change.
+            float tx = pivotPoint.x - (c * pivotPoint.x) + (s * pivotPoint.y);
+            float ty = pivotPoint.y - (s * pivotPoint.x) - (c * pivotPoint.y);
+            Matrix4x4 m = GUI.matrix, r = m;
+            r.m00 = (c * m.m00) - (s * m.m10) + (tx * m.m30);
+            r.m01 = (c * m.m01) - (s * m.m11) + (tx * m.m31);
+            r.m02 = (c * m.m02) - (s * m.m12) + (tx * m.m32);
+            r.m03 = (c * m.m03) - (s * m.m13) + (tx * m.m33);
+            r.m10 = (s * m.m00) + (c * m.m10) + (ty * m.m30);
+            r.m11 = (s * m.m01) + (c * m.m11) + (ty * m.m31);
+            r.m12 = (s * m.m02) + (c * m.m12) + (ty * m.m32);
+            r.m13 = (s * m.m03) + (c * m.m13) + (ty * m.m33);
+            GUI.matrix = r;
         }
     }
 }

@@ -47,13 +47,10 @@ namespace UnityEngine
         RightHand
     }
 
-    // A mesh: the arrays the code sets, held so the host can read them.
+    // A mesh: its vertices and bounds; the UVs, colours and triangles are not kept, as nothing here draws them.
     public class Mesh : Object
     {
         private Vector3[] m_vertices = new Vector3[0];
-        private Vector2[] m_uv = new Vector2[0];
-        private Color32[] m_colors = new Color32[0];
-        private int[] m_triangles = new int[0];
 
         public Bounds bounds { get; set; }
         public bool isReadable => true;
@@ -65,9 +62,6 @@ namespace UnityEngine
             set => m_vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
         }
 
-        // Host-facing: what the last SetUVs(0, ...), SetColors and SetTriangles gave.
-        public int[] triangles => (int[])m_triangles.Clone();
-
         public void MarkDynamic()
         {
         }
@@ -75,24 +69,21 @@ namespace UnityEngine
         public void Clear()
         {
             m_vertices = new Vector3[0];
-            m_uv = new Vector2[0];
-            m_colors = new Color32[0];
-            m_triangles = new int[0];
         }
 
         public void SetVertices(List<Vector3> inVertices) => m_vertices = inVertices.ToArray();
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
-            if (channel == 0)
-            {
-                m_uv = uvs.ToArray();
-            }
         }
 
-        public void SetColors(List<Color32> inColors) => m_colors = inColors.ToArray();
+        public void SetColors(List<Color32> inColors)
+        {
+        }
 
-        public void SetTriangles(List<int> triangles, int submesh) => m_triangles = triangles.ToArray();
+        public void SetTriangles(List<int> triangles, int submesh)
+        {
+        }
 
         public void RecalculateBounds()
         {
@@ -355,10 +346,9 @@ namespace UnityEngine
     {
     }
 
+    // A line: its settings; the points are not kept, as nothing here draws them.
     public class LineRenderer : Renderer
     {
-        private Vector3[] m_positions = new Vector3[0];
-
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
@@ -367,16 +357,11 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public LineTextureMode textureMode { get; set; }
 
-        public int positionCount
+        public int positionCount { get; set; }
+
+        public void SetPosition(int index, Vector3 position)
         {
-            get => m_positions.Length;
-            set => Array.Resize(ref m_positions, Math.Max(0, value));
         }
-
-        public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-
-        // Host-facing: a point of the line.
-        public Vector3 GetPosition(int index) => m_positions[index];
     }
 
     public class Texture : Object

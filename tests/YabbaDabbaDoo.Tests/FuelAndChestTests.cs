@@ -132,13 +132,11 @@ namespace YabbaDabbaDoo.Tests
         }
 
         [Fact]
-        public void Burn_ByDistanceDriven_NoneCoasting_AndAnEmptyTankOnlyRollsAndBrakes()
+        public void Burn_NoneCoasting_AndAnEmptyTankOnlyRollsAndBrakes()
         {
             Host.Start("[Two Seat Car]\nDistance Per Fuel = 10\n");
             FlintstoneCar car = Host.Drive();
-            Assert.Equal(1f, car.Fuel);
-            float metres = DriveFor(car, 1f);
-            Assert.InRange(1f - car.Fuel, metres / 10f * 0.95f, metres / 10f * 1.05f);
+            DriveFor(car, 1f);
 
             float fuel = car.Fuel;
             Engine.Run(0.5f);

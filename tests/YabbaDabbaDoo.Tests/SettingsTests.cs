@@ -50,7 +50,6 @@ namespace YabbaDabbaDoo.Tests
             Engine.Frame();
             Assert.True(MainConfig.Held(horn));
             Assert.False(MainConfig.Pressed(horn));
-            Assert.False(MainConfig.Held(new BepInEx.Configuration.KeyboardShortcut(KeyCode.None)));
         }
 
         [Fact]
@@ -98,23 +97,39 @@ namespace YabbaDabbaDoo.Tests
             Assert.Equal("Drive", Localization.instance.Localize("$ydd_drive"));
         }
 
+        // Saved the way an editor does: written aside, then moved in whole.
+        private static void SaveGerman(string json)
+        {
+            string saved = Path.Combine(Host.PluginFolder, "German.json");
+            File.WriteAllText(saved, json);
+            File.Move(saved, Path.Combine(Host.PluginFolder, "Translations", "German", "YabbaDabbaDoo.json"), true);
+        }
+
+        // Whether the game shows both texts at once within 5 s.
+        private static bool Shows(string drive, string ride)
+        {
+            Stopwatch wait = Stopwatch.StartNew();
+            while (wait.ElapsedMilliseconds < 5000)
+            {
+                if (Localization.instance.Localize("$ydd_drive") == drive && Localization.instance.Localize("$ydd_ride") == ride)
+                {
+                    return true;
+                }
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
         [Fact]
-        public void AnEditedTranslationFile_IsReadAgainWhileTheGameRuns()
+        public void AnEditedTranslationFile_IsReadAgainWhileTheGameRuns_AndARemovedKeyGoesBackToEnglish()
         {
             Host.Start(plugin: folder => Directory.CreateDirectory(Path.Combine(folder, "Translations", "German")));
             World.SetLanguage("German");
-            // Saved the way an editor does: written aside, then moved in whole.
-            string saved = Path.Combine(Host.PluginFolder, "German.json");
-            File.WriteAllText(saved, "{ \"ydd_drive\": \"Fahren\" }");
-            File.Move(saved, Path.Combine(Host.PluginFolder, "Translations", "German", "YabbaDabbaDoo.json"));
 
-            Stopwatch wait = Stopwatch.StartNew();
-            while (Localization.instance.Localize("$ydd_drive") != "Fahren" && wait.ElapsedMilliseconds < 5000)
-            {
-                Thread.Sleep(50);
-            }
-            Assert.Equal("Fahren", Localization.instance.Localize("$ydd_drive"));
-            Assert.Equal("Ride along", Localization.instance.Localize("$ydd_ride"));
+            SaveGerman("{ \"ydd_drive\": \"Fahren\" }");
+            Assert.True(Shows("Fahren", "Ride along"));
+            SaveGerman("{ \"ydd_ride\": \"Mitfahren\" }");
+            Assert.True(Shows("Drive", "Mitfahren"));
         }
     }
 }

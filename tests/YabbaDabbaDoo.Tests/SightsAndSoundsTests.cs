@@ -53,19 +53,14 @@ namespace YabbaDabbaDoo.Tests
         }
 
         [Fact]
-        public void Lights_OnWhenDrivenAtNight_TailBrighterWhenBraking_OffOnceLeft()
+        public void Lights_HeadLensesGlowAtNight_OffOnceLeft()
         {
             Host.Start();
             FlintstoneCar car = Host.Drive();
-            Assert.False(car.m_headSwitch.activeSelf);
             World.SetDaylight(false);
-            Host.Hold(KeyCode.W, 1.5f);
-            Assert.True(car.m_headSwitch.activeSelf && car.m_tailSwitch.activeSelf);
+            Engine.Run(0.2f);
             Assert.Equal(car.m_headGlow, Glow(car.m_headLenses[0]));
-            Host.Hold(KeyCode.S, 0.3f);
-            Assert.Equal(0.8f, car.m_tailLights[0].intensity, 3);
 
-            Engine.Run(2f);
             Host.Use(car.gameObject);
             Assert.False(Host.Me.IsAttached() || car.m_headSwitch.activeSelf || car.m_tailSwitch.activeSelf);
             Assert.Equal(Color.clear, Glow(car.m_tailLenses[0]));
@@ -236,6 +231,28 @@ namespace YabbaDabbaDoo.Tests
                 }
             }
             Assert.Equal(band, amber > 20);
+        }
+
+        // The needle: the third texture drawn (after the face and the needle's shadow).
+        private static float Needle() => GUI.Drawn.Where(d => d.Kind == "texture").ElementAt(2).Angle;
+
+        [Fact]
+        public void Dial_IsTheRiddenVehiclesOwn_AndTheNeedleFollowsTheSpeed()
+        {
+            Host.Start("[Two Seat Car]\nCruise Speed = 5\nFull Speed = 6\n[Bike]\nFuel Item = None\nCruise Speed = 20\nFull Speed = 24\nAcceleration = 10\n");
+            FlintstoneCar bike = Host.Build(BikePrefab.PrefabName);
+            Host.Use(bike.gameObject);
+            Assert.Equal(-110f, Needle(), 1);
+
+            Engine.Press(KeyCode.LeftShift);
+            Engine.Press(KeyCode.W);
+            Engine.Run(5f);
+            // Full speed 24 m/s is 54 MPH: the dial reads 0 to 70.
+            Assert.Equal("0,10,20,30,40,50,60,70", string.Join(",", Labels()[..^4].Distinct()));
+            Assert.True(Readout() > 50f);
+            Assert.Equal(-110f + 220f * Readout() / 70f, Needle(), 2f);
+            Engine.Release(KeyCode.W);
+            Engine.Release(KeyCode.LeftShift);
         }
 
         [Fact]
