@@ -406,10 +406,10 @@ namespace YabbaDabbaDoo.Car
             for (int i = 0; i < found; i++)
                 if (s_hits[i].collider.attachedRigidbody != m_body && s_hits[i].point.y > ground) ground = s_hits[i].point.y;
             float water = Floating.GetWaterLevel(at, ref m_water);
-            // Water above the found ground, and within 3 m above the point, puts the feet 0.2
-            // below the water surface. A player getting out at sea is therefore placed in the
-            // water and not on the sea bed.
-            if (water > ground && water < at.y + 3f) ground = water - 0.2f; // stand in the water, not on the ground under it
+            // Water above the found ground, from the ray's reach below to 3 m above the point, puts
+            // the feet 0.2 below the water surface. A player getting out at sea is therefore placed
+            // in the water and not on the sea bed.
+            if (water > ground && water > at.y - 3.5f && water < at.y + 3f) ground = water - 0.2f; // stand in the water, not on the ground under it
             // Nothing solid and no water within reach: no footing here.
             if (ground == float.MinValue) return false; // nothing below
             feet = new Vector3(at.x, ground + 0.05f, at.z);

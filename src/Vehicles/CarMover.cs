@@ -36,7 +36,7 @@ internal static class CarMover
     private static float s_quietUntil;
     internal static bool QuietCombat => Active || Time.time < s_quietUntil;
 
-    internal static bool Active => s_car != null;
+    internal static bool Active => s_car is not null;
 
     internal static string HoverLine(FlintstoneCar car)
     {
@@ -67,7 +67,7 @@ internal static class CarMover
         {
             // Any change that makes the move impossible ends it and removes the ghost, rather than
             // leaving the car held.
-            if (me == null || me.IsDead() || me.IsAttached() || me.InPlaceMode()
+            if (me == null || s_car == null || me.IsDead() || me.IsAttached() || me.InPlaceMode()
                 || !s_car!.GetSettings().AllowMoving.Value || !s_car.enabled || !s_car.CanBeMoved())
             {
                 Stop("$ydd_move_cancelled");

@@ -562,9 +562,9 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
                 top = s_hits[n].point.y;
 
         float water = Floating.GetWaterLevel(at, ref m_water);
-        // Water above all hits and within three metres over the point is stood in 0.2 below its
-        // surface.
-        if (water > top && water < at.y + 3f) top = water - 0.2f;
+        // Water above all hits, from the ray's reach below to three metres over the point, is stood
+        // in 0.2 below its surface.
+        if (water > top && water > at.y - 3.5f && water < at.y + 3f) top = water - 0.2f;
 
         if (top == float.MinValue) return false;
 

@@ -254,6 +254,13 @@ namespace YabbaDabbaDoo.Tests
             Engine.Run(2f);
             Assert.Equal(0L, car.SeatUser(1));
 
+            // A cliff over the sea on the driver's side: water far below is no footing, so the other side.
+            World.Ground.GetComponent<TerrainCollider>().Height = (x, z) => car.transform.InverseTransformPoint(new Vector3(x, 0f, z)).x < -1.4f ? -20f : 0f;
+            World.SetWaterLevel(-10f);
+            Host.Use(car.gameObject);
+            Host.Use(car.gameObject);
+            Near(new Vector3(1.65f, 0.05f, -0.15f), Mine(car));
+
             // Nothing clear beside, behind or in front: on the roof.
             Host.Use(car.gameObject);
             foreach (float x in new[] { -2f, 2f }) Block(car.transform.TransformPoint(new Vector3(x, 2f, 0f)), new Vector3(1.6f, 4f, 8f));
