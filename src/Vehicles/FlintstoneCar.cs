@@ -39,16 +39,16 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
     public Vector3 m_steeringAxis = Vector3.up;
     public Color m_headGlow = new Color(1.00f, 0.93f, 0.75f) * 2.2f;
     public Color m_tailGlow = new Color(1.00f, 0.10f, 0.05f);
-    public float m_mass = 600f;
-    public float m_steeringTurn = 120f;
+    public float m_mass = Mass;
+    public float m_steeringTurn = SteeringWheelTurn;
     public float m_leanMax = 30f;
     public string m_driveText = "$ydd_drive";
     // The horn's pitch.
     public float m_hornPitch = 1f;
     public float m_wheelieMax = 35f;
-    public float m_travel = 0.35f;
-    public float m_damping = 0.45f;
-    public float m_springRise = 4f;
+    public float m_travel = Travel;
+    public float m_damping = Damping;
+    public float m_springRise = SpringRise;
 
     public Transform[] m_seats;
     public Transform m_frontAxle;
@@ -495,11 +495,11 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
     {
         // The rider's side, from the seat's x in the ride's frame.
         float side = transform.InverseTransformPoint(attach.position).x < 0f ? -1f : 1f;
-        Vector3 global = new Vector3(
+        Vector3 offset = new Vector3(
             side * (m_halfTrack / 0.8f + 0.9f - Mathf.Abs(transform.InverseTransformPoint(attach.position).x)),
             0.6f,
             0f);
-        return attach.InverseTransformVector(transform.TransformVector(global));
+        return attach.InverseTransformVector(transform.TransformVector(offset));
     }
 
     internal void PlaceOutside(Player player, Transform attach) => PutDown(player, OutsideOf(attach));
@@ -508,7 +508,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
     internal Vector3? LogoutSpot(Player player)
     {
         int seat = SeatOf(player);
-        return seat < 0 ? (Vector3?)null : OutsideOf(m_seats[seat]);
+        return seat < 0 ? null : OutsideOf(m_seats[seat]);
     }
 
     // The first standable spot beside the body: the seat's side, further out on it, the other
@@ -952,13 +952,13 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         bool water = GetSettings().DriveOnWater != null && GetSettings().DriveOnWater.Value;
         Vector3 com = m_body.worldCenterOfMass;
         float depth = Floating.GetWaterLevel(com, ref m_water) - com.y;
-        // With water driving allowed only a body sunk deeper than SmallWidth floats; otherwise 0.3
+        // With water driving allowed only a body sunk deeper than 1.5 floats; otherwise 0.3
         // is enough. The early return skips wheels, steering and fuel while afloat.
-        if (depth > (water ? SmallWidth : 0.3f))
+        if (depth > (water ? 1.5f : 0.3f))
         {
-            // Lift grows with depth as depth·SmallWidth, capped at 1.6 times the weight; at 1.2
+            // Lift grows with depth as depth·1.5, capped at 1.6 times the weight; at 1.2
             // under it is 1.6 g, which lifts the body back toward the surface.
-            m_body.AddForce(Vector3.up * (m_body.mass * -Physics.gravity.y * Mathf.Clamp(depth * SmallWidth, 0f, 1.6f)));
+            m_body.AddForce(Vector3.up * (m_body.mass * -Physics.gravity.y * Mathf.Clamp(depth * 1.5f, 0f, 1.6f)));
             m_body.linearVelocity *= Mathf.Exp(-1.5f * dt);
             m_body.angularVelocity *= Mathf.Exp(-1f * dt);
             m_grounded = 0;
@@ -973,20 +973,20 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
 
         int contacts = 0;
         int wetWheels = 0;
-        int boulders = m_mounts.Length;
+        int wheels = m_mounts.Length;
         // The sphere cast's own radius, at most 0.18 and never over half the wheel, so the cast
         // does not slip through narrow gaps; it is added back to every hit distance.
         float bite = Mathf.Min(0.18f, m_wheelRadius * 0.5f);
-        // The cast starts Damping above the mount and reaches through the travel and the wheel
+        // The cast starts 0.45 above the mount and reaches through the travel and the wheel
         // radius, so a spring is loaded only while the ground lies within that span.
-        float reach = Damping + travel + m_wheelRadius;
+        float reach = 0.45f + travel + m_wheelRadius;
         // Each spring alone holds a quarter of the weight at half travel: with a mass of 600,
         // gravity 9.81, four wheels and 0.35 travel, that is 600·9.81/(4·0.175), about 8409 N per
         // metre.
-        float stiffness = m_body.mass * -Physics.gravity.y / (boulders * travel * 0.5f);
+        float stiffness = m_body.mass * -Physics.gravity.y / (wheels * travel * 0.5f);
         // Critical damping for a quarter of the mass, scaled by m_damping; at 0.45 it is
         // 0.9·√(8409·150), about 1011 N·s per metre.
-        float damping = 2f * m_damping * Mathf.Sqrt(stiffness * m_body.mass / boulders);
+        float damping = 2f * m_damping * Mathf.Sqrt(stiffness * m_body.mass / wheels);
 
         float radius = m_feelRadius > m_wheelRadius ? m_feelRadius : m_wheelRadius;
 
@@ -995,9 +995,9 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         // The cap on one wheel's push: two and a half times the ride's whole weight.
         float stopAt = m_body.mass * -Physics.gravity.y * 2.5f;
         Vector3 normals = Vector3.zero;
-        for (int i = 0; i < boulders; i++)
+        for (int i = 0; i < wheels; i++)
         {
-            Vector3 origin = body.TransformPoint(m_mounts[i]) + body.up * Damping;
+            Vector3 origin = body.TransformPoint(m_mounts[i]) + body.up * 0.45f;
             float found = float.MaxValue;
             Vector3 ground = Vector3.up;
             bool wet = false;
@@ -1049,7 +1049,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
 
             if (found < reach)
             {
-                float height = Mathf.Clamp(reach - found, 0f, travel + Damping);
+                float height = Mathf.Clamp(reach - found, 0f, travel + 0.45f);
 
                 // A compressed spring may extend only by rise·dt each step, so the wheel does not
                 // kick the body up as it drops off an edge; a spring starting from zero is not
@@ -1140,7 +1140,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         if (driving && fuelled && Mathf.Abs(throttle) > 0.1f)
             BurnFuel(Mathf.Abs(forwardSpeed) * dt);
 
-        float scaled = contacts / (float)boulders;
+        float scaled = contacts / (float)wheels;
 
         float cruise = CruiseSpeed * (wadingAll ? WaterSpeed : 1f);
         float top = TopSpeed * (wadingAll ? WaterSpeed : 1f);
@@ -1155,7 +1155,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         else if (handbrakeSlide)
         {
             target = 0f;
-            rate = 6f * (wadingAll ? 0.5f : 1f);
+            rate = HandbrakeStop * (wadingAll ? 0.5f : 1f);
         }
         else if (throttle > 0.1f && fuelled)
         {
@@ -1233,7 +1233,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
             : GetSettings().Grip.Value;
         // Sideways speed decays exponentially; water halves the grip and an undriven ride grips
         // four times harder so it does not drift away.
-        float sidewaysNext = sideSpeed * Mathf.Exp(-grip * (wadingAll ? 0.5f : 1f) * dt * scaled * (driving ? 1f : 4f));
+        float sidewaysNext = sideSpeed * Mathf.Exp(-grip * (wadingAll ? WaterGrip : 1f) * dt * scaled * (driving ? 1f : 4f));
 
         Vector3 steady = velocity + ahead * (next - forwardSpeed) + sideways * (sidewaysNext - sideSpeed);
 
@@ -1284,7 +1284,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
                 "Default", "static_solid", "Default_small", "item");
 
         Transform body = transform;
-        float across = along > 0f ? 1f : -1f;
+        float dir = along > 0f ? 1f : -1f;
         // A box across the nose (or the tail when backing), longer the faster the ride goes.
         float depth = 0.8f + Mathf.Abs(along) * 0.25f;
         float floor = m_bodyMin.y + 0.25f;
@@ -1292,7 +1292,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         // high.
         Vector3 size = new Vector3(m_bodyMax.x - m_bodyMin.x + 0.4f, Mathf.Max(0.5f, m_bodyMax.y - floor), depth);
         // The box overlaps the body by 0.3.
-        float fore = across > 0f
+        float fore = dir > 0f
             ? m_bodyMax.z + depth * 0.5f - 0.3f
             : m_bodyMin.z - depth * 0.5f + 0.3f;
         Vector3 centre = body.TransformPoint(new Vector3(
@@ -1323,7 +1323,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
             blow.m_damage.m_pickaxe = SmashDamage;
             blow.m_toolTier = 100;
             blow.m_point = hit.bounds.ClosestPoint(centre);
-            blow.m_dir = body.forward * across;
+            blow.m_dir = body.forward * dir;
             blow.m_pushForce = Mathf.Abs(along) * 20f;
             blow.m_attacker = driver.GetZDOID();
             blow.m_hitCollider = hit;
@@ -1340,7 +1340,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         }
 
         if (creatures) struck += RunOver(driver, centre, size, body.rotation,
-            body.forward * across, Mathf.Abs(along));
+            body.forward * dir, Mathf.Abs(along));
 
         if (struck > 0)
             m_body.linearVelocity *= Mathf.Pow(0.94f, Mathf.Min(struck, 3));
@@ -1379,9 +1379,9 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
             Collider body = thing.GetCollider();
             if (body != null)
             {
-                Vector3 wide = body.bounds.size;
+                Vector3 bodySize = body.bounds.size;
                 // Creatures as tall as the ride or as wide as it are left alone.
-                if (wide.y >= bodyHigh || Mathf.Max(wide.x, wide.z) >= bodyWide) continue;
+                if (bodySize.y >= bodyHigh || Mathf.Max(bodySize.x, bodySize.z) >= bodyWide) continue;
             }
 
             if (m_smashed.TryGetValue(thing.GetInstanceID(), out float ready) && Time.time < ready) continue;
@@ -1741,8 +1741,8 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
                     m_tailLights[n].intensity = m_tailIntensity[n] * (braking ? 1.6f : 1f);
 
             Glow(m_headLenses, head ? 1f : 0f, m_headGlow);
-            // A driven ride's tail lenses glow faintly, at Travel, by day when not braking.
-            Glow(m_tailLenses, driven ? braking ? 1.6f : dark ? 1f : Travel : 0f, m_tailGlow);
+            // A driven ride's tail lenses glow faintly, at 0.35, by day when not braking.
+            Glow(m_tailLenses, driven ? braking ? 1.6f : dark ? 1f : 0.35f : 0f, m_tailGlow);
             return;
         }
 
@@ -1759,7 +1759,7 @@ internal class FlintstoneCar : MonoBehaviour, Hoverable, Interactable, IDoodadCo
         }
 
         Glow(m_headLenses, head ? 1f : 0f, m_headGlow);
-        Glow(m_tailLenses, driven ? braking ? 3f : dark ? 1f : Travel : 0f, m_tailGlow);
+        Glow(m_tailLenses, driven ? braking ? 3f : dark ? 1f : 0.35f : 0f, m_tailGlow);
     }
 
     // Each lens's emissive, by a property block so the material stays shared. A renderer with
