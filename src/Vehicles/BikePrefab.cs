@@ -50,41 +50,41 @@ namespace YabbaDabbaDoo.Vehicles
             // Effects are assigned after the piece is built but before it is added, and only when
             // found, so the model's own effects stay otherwise.
             PieceAssets.Init();
-            Piece physical = prefab.GetComponent<Piece>();
-            if (physical != null && PieceAssets.buildWood != null)
-                physical.m_placeEffect = PieceAssets.buildWood;
-            WearNTear life = prefab.GetComponent<WearNTear>();
-            if (life != null)
+            Piece bikePiece = prefab.GetComponent<Piece>();
+            if (bikePiece != null && PieceAssets.buildWood != null)
+                bikePiece.m_placeEffect = PieceAssets.buildWood;
+            WearNTear wear = prefab.GetComponent<WearNTear>();
+            if (wear != null)
             {
                 if (PieceAssets.hitWood != null)
-                    life.m_hitEffect = PieceAssets.hitWood;
+                    wear.m_hitEffect = PieceAssets.hitWood;
                 if (PieceAssets.breakWood != null)
-                    life.m_destroyedEffect = PieceAssets.breakWood;
+                    wear.m_destroyedEffect = PieceAssets.breakWood;
             }
             PieceManager.Instance.AddPiece(piece);
         }
 
         private static bool Prepare(GameObject bike)
         {
-            Transform holder = bike.transform;
+            Transform root = bike.transform;
             // Mesh colliders from the model are replaced below by boxes and rollers; leftover
             // collider holders named meshcollider go too.
-            foreach (MeshCollider shell in bike.GetComponentsInChildren<MeshCollider>(true))
-                UnityEngine.Object.DestroyImmediate(shell);
-            foreach (Transform leftover in holder.Cast<Transform>().Where(t => t.name.StartsWith("meshcollider")).ToList())
+            foreach (MeshCollider collider in bike.GetComponentsInChildren<MeshCollider>(true))
+                UnityEngine.Object.DestroyImmediate(collider);
+            foreach (Transform leftover in root.Cast<Transform>().Where(t => t.name.StartsWith("meshcollider")).ToList())
                 UnityEngine.Object.DestroyImmediate(leftover.gameObject);
 
             // Every model part is moved under a lean pivot so the whole bike can tilt in turns
             // without rotating the physics root.
             Transform lean = new GameObject("lean").transform;
-            lean.SetParent(holder, false);
-            foreach (Transform part in holder.Cast<Transform>().Where(c => c != lean).ToList())
+            lean.SetParent(root, false);
+            foreach (Transform part in root.Cast<Transform>().Where(c => c != lean).ToList())
                 part.SetParent(lean, true);
 
-            Transform frame = CarPrefab.Part(holder, "bike_frame");
-            Transform wheelFront = CarPrefab.Part(holder, "bike_wheel_front");
-            Transform wheelBack = CarPrefab.Part(holder, "bike_wheel_back");
-            Transform handlebars = CarPrefab.Part(holder, "bike_handlebars");
+            Transform frame = CarPrefab.Part(root, "bike_frame");
+            Transform wheelFront = CarPrefab.Part(root, "bike_wheel_front");
+            Transform wheelBack = CarPrefab.Part(root, "bike_wheel_back");
+            Transform handlebars = CarPrefab.Part(root, "bike_handlebars");
             if (frame == null || wheelFront == null || wheelBack == null || handlebars == null)
             {
                 Logger.LogError("[YabbaDabbaDoo] " + PrefabName + " needs children named bike_frame, bike_wheel_front, bike_wheel_back and bike_handlebars.");
@@ -92,36 +92,36 @@ namespace YabbaDabbaDoo.Vehicles
             }
             // Turns the model round when the front wheel sits behind the rear wheel, so forward is
             // always toward the front wheel.
-            if (CarPrefab.LocalBounds(holder, wheelFront).center.z < CarPrefab.LocalBounds(holder, wheelBack).center.z)
+            if (CarPrefab.LocalBounds(root, wheelFront).center.z < CarPrefab.LocalBounds(root, wheelBack).center.z)
                 lean.localRotation = Quaternion.Euler(0f, 180f, 0f);
 
-            Bounds body = CarPrefab.LocalBounds(holder, frame);
-            Bounds front = CarPrefab.LocalBounds(holder, wheelFront);
-            Bounds rear = CarPrefab.LocalBounds(holder, wheelBack);
-            Bounds bars = CarPrefab.LocalBounds(holder, handlebars);
+            Bounds body = CarPrefab.LocalBounds(root, frame);
+            Bounds front = CarPrefab.LocalBounds(root, wheelFront);
+            Bounds rear = CarPrefab.LocalBounds(root, wheelBack);
+            Bounds bars = CarPrefab.LocalBounds(root, handlebars);
             int layer = LayerMask.NameToLayer("vehicle");
             // Falls back to the piece layer when the game has no vehicle layer.
             if (layer < 0)
                 layer = LayerMask.NameToLayer("piece");
             // The hull spans only the bottom Travel height of the frame, centred Travel/2 above
             // its base, leaving room for the suspension.
-            CarPrefab.AddBox(holder, "hull", new Vector3(body.center.x, body.min.y + Travel / 2f, body.center.z), new Vector3(body.size.x, Travel, body.size.z), layer);
-            CarPrefab.AddRoller(holder, "wheel_front_collider", front, layer);
-            CarPrefab.AddRoller(holder, "wheel_back_collider", rear, layer);
+            CarPrefab.AddBox(root, "hull", new Vector3(body.center.x, body.min.y + Travel / 2f, body.center.z), new Vector3(body.size.x, Travel, body.size.z), layer);
+            CarPrefab.AddRoller(root, "wheel_front_collider", front, layer);
+            CarPrefab.AddRoller(root, "wheel_back_collider", rear, layer);
 
-            Transform axleFront = CarPrefab.MakeAxle(holder, lean, "axle_front", wheelFront, front.center);
-            Transform axleBack = CarPrefab.MakeAxle(holder, lean, "axle_back", wheelBack, rear.center);
+            Transform axleFront = CarPrefab.MakeAxle(root, lean, "axle_front", wheelFront, front.center);
+            Transform axleBack = CarPrefab.MakeAxle(root, lean, "axle_back", wheelBack, rear.center);
             Transform steering = new GameObject("handlebar_pivot").transform;
             steering.SetParent(lean, false);
-            steering.SetPositionAndRotation(holder.TransformPoint(bars.center), holder.rotation);
+            steering.SetPositionAndRotation(root.TransformPoint(bars.center), root.rotation);
             handlebars.SetParent(steering, true);
             // Grips sit inset from the bar ends by at most 0.06 or a fifth of the half width; bars
             // 0.2 wide give an inset of 0.02.
             float gripInset = Mathf.Min(0.06f, bars.extents.x * 0.2f);
             Vector3[] grips =
             {
-                steering.InverseTransformPoint(holder.TransformPoint(new Vector3(bars.min.x + gripInset, bars.center.y, bars.center.z))),
-                steering.InverseTransformPoint(holder.TransformPoint(new Vector3(bars.max.x - gripInset, bars.center.y, bars.center.z)))
+                steering.InverseTransformPoint(root.TransformPoint(new Vector3(bars.min.x + gripInset, bars.center.y, bars.center.z))),
+                steering.InverseTransformPoint(root.TransformPoint(new Vector3(bars.max.x - gripInset, bars.center.y, bars.center.z)))
             };
 
             Chair[] chairs = bike.GetComponentsInChildren<Chair>(true);
@@ -138,31 +138,31 @@ namespace YabbaDabbaDoo.Vehicles
             foreach (Chair spare in chairs)
                 UnityEngine.Object.DestroyImmediate(spare);
 
-            Rigidbody body3d = bike.AddComponent<Rigidbody>();
-            body3d.mass = Mass;
-            body3d.useGravity = true;
-            body3d.isKinematic = false;
-            body3d.collisionDetectionMode = CollisionDetectionMode.Discrete;
-            body3d.interpolation = RigidbodyInterpolation.Interpolate;
+            Rigidbody rigidbody = bike.AddComponent<Rigidbody>();
+            rigidbody.mass = Mass;
+            rigidbody.useGravity = true;
+            rigidbody.isKinematic = false;
+            rigidbody.collisionDetectionMode = CollisionDetectionMode.Discrete;
+            rigidbody.interpolation = RigidbodyInterpolation.Interpolate;
             ZSyncTransform sync = bike.AddComponent<ZSyncTransform>();
             sync.m_syncPosition = true;
             sync.m_syncRotation = true;
             sync.m_syncBodyVelocity = true;
 
-            WearNTear life = bike.GetComponent<WearNTear>();
-            if (life != null)
+            WearNTear wear = bike.GetComponent<WearNTear>();
+            if (wear != null)
             {
-                life.m_supports = false;
-                life.m_staticPosition = false;
-                life.m_noSupportWear = false;
-                life.m_noRoofWear = false;
+                wear.m_supports = false;
+                wear.m_staticPosition = false;
+                wear.m_noSupportWear = false;
+                wear.m_noRoofWear = false;
             }
-            Piece physical = bike.GetComponent<Piece>();
-            if (physical != null)
+            Piece bikePiece = bike.GetComponent<Piece>();
+            if (bikePiece != null)
             {
-                physical.m_canBeRemoved = true;
-                physical.m_noInWater = true;
-                physical.m_waterPiece = false;
+                bikePiece.m_canBeRemoved = true;
+                bikePiece.m_noInWater = true;
+                bikePiece.m_waterPiece = false;
             }
 
             FlintstoneCar car = bike.AddComponent<FlintstoneCar>();
@@ -201,7 +201,7 @@ namespace YabbaDabbaDoo.Vehicles
             car.m_wheelie = true;
             car.m_wheelieMax = WheelieMax;
 
-            if (!CarPrefab.AddModelLights(holder, car, "bike_front_light", "bike_rear_light"))
+            if (!CarPrefab.AddModelLights(root, car, "bike_front_light", "bike_rear_light"))
             {
                 // Empty arrays rather than null, so light code can loop over them without checks.
                 car.m_headLights = car.m_tailLights = new Light[0];

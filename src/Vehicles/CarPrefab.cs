@@ -5,7 +5,6 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.Rendering;
-using YabbaDabbaDoo.Vehicles;
 using Logger = Jotunn.Logger;
 
 namespace YabbaDabbaDoo.Vehicles
@@ -128,7 +127,7 @@ namespace YabbaDabbaDoo.Vehicles
         {
             ApplyCost(PrefabName, MainConfig.Car);
             ApplyCost(SinglePrefabName, MainConfig.Single);
-            ApplyCost("mm_flintstone_bike", MainConfig.Bike);
+            ApplyCost(BikePrefab.PrefabName, MainConfig.Bike);
         }
 
         private static void ApplyCost(string prefabName, VehicleSettings settings)
@@ -239,20 +238,20 @@ namespace YabbaDabbaDoo.Vehicles
 
             // Bounds are measured before any reparenting or collider changes, and the later steps
             // all reuse these values.
-            Bounds stoneLocal = LocalBounds(root, frame);
+            Bounds frameLocal = LocalBounds(root, frame);
             Bounds frontLocal = LocalBounds(root, wheelFront);
             Bounds backLocal = LocalBounds(root, wheelBack);
 
             // The imported mesh colliders go; simple boxes and capsules replace them.
-            foreach (MeshCollider orphan in car.GetComponentsInChildren<MeshCollider>(true))
+            foreach (MeshCollider collider in car.GetComponentsInChildren<MeshCollider>(true))
             {
-                Object.DestroyImmediate(orphan);
+                Object.DestroyImmediate(collider);
             }
             // Children whose name starts with "meshcollider" are dropped whole; ToList takes a
             // snapshot first so the loop does not walk a child list that is being changed.
-            foreach (Transform merged in root.Cast<Transform>().Where(t => t.name.StartsWith("meshcollider")).ToList())
+            foreach (Transform leftover in root.Cast<Transform>().Where(t => t.name.StartsWith("meshcollider")).ToList())
             {
-                Object.DestroyImmediate(merged.gameObject);
+                Object.DestroyImmediate(leftover.gameObject);
             }
 
             // The vehicle layer, or the piece layer where there is none.
@@ -263,7 +262,7 @@ namespace YabbaDabbaDoo.Vehicles
             }
 
             // The hull: an invisible collider-only box along the bottom of the frame.
-            AddBox(root, "hull", new Vector3(stoneLocal.center.x, stoneLocal.min.y + 0.25f, stoneLocal.center.z), new Vector3(stoneLocal.size.x, 0.5f, stoneLocal.size.z), layer);
+            AddBox(root, "hull", new Vector3(frameLocal.center.x, frameLocal.min.y + 0.25f, frameLocal.center.z), new Vector3(frameLocal.size.x, 0.5f, frameLocal.size.z), layer);
 
             // A capsule lying on its side stands in for each wheel.
             AddRoller(root, "roller_front", frontLocal, layer);
@@ -342,12 +341,12 @@ namespace YabbaDabbaDoo.Vehicles
                 Object.DestroyImmediate(chair);
             }
 
-            Rigidbody structural = car.AddComponent<Rigidbody>();
-            structural.mass = 600f;
-            structural.useGravity = true;
-            structural.isKinematic = false;
-            structural.collisionDetectionMode = CollisionDetectionMode.Discrete;
-            structural.interpolation = RigidbodyInterpolation.Interpolate;
+            Rigidbody rigidbody = car.AddComponent<Rigidbody>();
+            rigidbody.mass = FlintstoneCar.Mass;
+            rigidbody.useGravity = true;
+            rigidbody.isKinematic = false;
+            rigidbody.collisionDetectionMode = CollisionDetectionMode.Discrete;
+            rigidbody.interpolation = RigidbodyInterpolation.Interpolate;
             // Position, rotation and body velocity are synced.
             ZSyncTransform sync = car.AddComponent<ZSyncTransform>();
             sync.m_syncPosition = true;
@@ -382,7 +381,7 @@ namespace YabbaDabbaDoo.Vehicles
             script.m_wheelRadius = (frontLocal.extents.y + frontLocal.extents.z + backLocal.extents.y + backLocal.extents.z) * 0.25f;
             // 80% of the narrower wheel's half-width along x.
             script.m_halfTrack = Mathf.Min(frontLocal.extents.x, backLocal.extents.x) * 0.8f;
-            Bounds body = stoneLocal;
+            Bounds body = frameLocal;
             body.Encapsulate(frontLocal);
             body.Encapsulate(backLocal);
             if (chest != null)
@@ -398,7 +397,7 @@ namespace YabbaDabbaDoo.Vehicles
                 script.m_steeringRim = steeringRim;
             }
 
-            AddLights(root, script, stoneLocal, model);
+            AddLights(root, script, frameLocal, model);
 
             // Solid colliders left on the default layer move to the car's layer.
             foreach (Collider c in car.GetComponentsInChildren<Collider>(true))
