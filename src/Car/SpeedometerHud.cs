@@ -84,18 +84,18 @@ internal static class SpeedometerHud
         {
             // The ridden vehicle's own speeds; cruise is capped at run speed so the band can never end before it starts.
             var cruise = ToUnits(Mathf.Min(car.CruiseSpeed, car.TopSpeed));
-            var ahead = ToUnits(car.TopSpeed);
+            var top = ToUnits(car.TopSpeed);
 
             // A number every 10 (20 on faster dials), with four divisions between numbers.
-            var step = ahead <= 60f ? 10 : 20;
+            var step = top <= 60f ? 10 : 20;
             // The dial always spans at least four numbers, and tops out one step above run speed.
             // Run speed 15 m/s is 54 km/h: step 10, CeilToInt(5.4)+1 = 7, so the dial reads 0 to
             // 70.
-            var dialMax = Mathf.Max(step * MinorsPerMajor, (Mathf.CeilToInt(ahead / step) + 1) * step);
+            var dialMax = Mathf.Max(step * MinorsPerMajor, (Mathf.CeilToInt(top / step) + 1) * step);
 
             // The band fractions are of dialMax, so with cruise 36 km/h on a 70 dial the amber
             // segment starts at about 0.51.
-            if (!EnsureFace(dialMax, step, cruise / dialMax, ahead / dialMax))
+            if (!EnsureFace(dialMax, step, cruise / dialMax, top / dialMax))
             {
                 return;
             }

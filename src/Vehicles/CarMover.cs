@@ -247,7 +247,7 @@ internal static class CarMover
         }
 
         FlintstoneCar car = s_car!;
-        var ground = Quaternion.Euler(0f, s_yaw, 0f);
+        var heading = Quaternion.Euler(0f, s_yaw, 0f);
         float scale = car.transform.lossyScale.y;
         float ahead = car.FrontHub.z * scale;
         float behind = car.BackHub.z * scale;
@@ -257,7 +257,6 @@ internal static class CarMover
         float middle = (ahead + behind) * 0.5f;
 
         // The four wheel corners, each dropped onto the ground on its own.
-        var landing = new Vector3(hit.x, hit.y, hit.z);
         var points = new Vector3[4];
         float[] forward = [ahead, ahead, behind, behind];
         float[] across = [half, -half, half, -half];
@@ -265,7 +264,7 @@ internal static class CarMover
         {
             // Each corner is cast down from 4 m above, over 10 m, so it reaches ground from 4 m
             // above to 6 m below the aim height.
-            Vector3 top = landing + ground * new Vector3(across[i], 0f, forward[i] - middle) + Vector3.up * 4f;
+            Vector3 top = hit + heading * new Vector3(across[i], 0f, forward[i] - middle) + Vector3.up * 4f;
             if (!Cast(top, Vector3.down, 10f, out Vector3 spot))
             {
                 return false;
@@ -279,17 +278,17 @@ internal static class CarMover
         var back = (points[2] + points[3]) * 0.5f;
         var left = (points[0] + points[2]) * 0.5f;
         var right = (points[1] + points[3]) * 0.5f;
-        Vector3 forward2 = (front - back).normalized;
+        Vector3 facing = (front - back).normalized;
         // Forward crossed with left-to-right gives the up side of the plane through the four
         // wheels.
-        Vector3 up = Vector3.Cross(forward2, (left - right).normalized).normalized;
+        Vector3 up = Vector3.Cross(facing, (left - right).normalized).normalized;
         // A normal that points down or lies flat would give an upside-down or sideways pose, so
         // the aim is refused.
         if (up.y <= 0f)
         {
             return false;
         }
-        rotation = Quaternion.LookRotation(forward2, up);
+        rotation = Quaternion.LookRotation(facing, up);
         float pivot = (car.m_frontAxle.localPosition.y - car.m_wheelRadius) * scale;
         Vector3 midpoint = (front + back) * 0.5f;
         // Moves from the wheel midpoint back to the car's origin: down by how far the axle sits
@@ -391,12 +390,12 @@ internal static class CarMover
             }
             var part = new GameObject(renderer.name);
             part.transform.SetParent(ghost.transform, false);
-            Transform cart = renderer.transform;
+            Transform original = renderer.transform;
             // Each part is kept relative to the car's root, so the ghost at the car's pose matches
             // it. The ghost's own scale is the car's world scale.
-            part.transform.localPosition = real.InverseTransformPoint(cart.position);
-            part.transform.localRotation = Quaternion.Inverse(real.rotation) * cart.rotation;
-            part.transform.localScale = Divide(cart.lossyScale, real.lossyScale);
+            part.transform.localPosition = real.InverseTransformPoint(original.position);
+            part.transform.localRotation = Quaternion.Inverse(real.rotation) * original.rotation;
+            part.transform.localScale = Divide(original.lossyScale, real.lossyScale);
             part.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
             MeshRenderer copy = part.AddComponent<MeshRenderer>();
             copy.sharedMaterials = renderer.sharedMaterials;
@@ -472,7 +471,7 @@ internal static class CarMover
         line.receiveShadows = false;
         // Drawn at 3100, after the ordinary transparent queue of 3000, so the line shows over
         // see-through surfaces.
-        line.material = new Material(shader) { renderQueue = 3100 };
+        line.material = new Material(shader) { renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent + 100 };
         Color solid = new(1f, 1f, 1f, 0.85f);
         line.startColor = line.endColor = solid;
         line.enabled = false;

@@ -344,11 +344,11 @@ namespace YabbaDabbaDoo.Vehicles
         {
             if (s_material)
                 return s_material;
-            s_material = CarWake.Glass(car);
+            s_material = CarWake.ParticleMaterial(car);
             s_material.name = "ydd_skid";
             s_material.mainTexture = SkidTexture();
             // Drawn in the transparent queue so the vertex alpha blends over the ground.
-            s_material.renderQueue = 3000;
+            s_material.renderQueue = (int)RenderQueue.Transparent;
             if (s_material.HasProperty("_InvFade"))
                 s_material.SetFloat("_InvFade", 1000f);
             return s_material;

@@ -57,11 +57,11 @@ internal sealed class CarSplash
             float level = Floating.GetWaterLevel(wheel, ref m_water);
             // Wet when the surface is above the wheel bottom, with 5 cm to spare, and below twice
             // the radius over the hub. A wheel deep under water throws no spray.
-            bool hit = level > wheel.y - radius + 0.05f && level < wheel.y + radius * 2f;
+            bool wet = level > wheel.y - radius + 0.05f && level < wheel.y + radius * 2f;
 
             bool wasWet = m_wet[i];
-            m_wet[i] = hit;
-            if (!hit || !seen || Time.time < m_next[i])
+            m_wet[i] = wet;
+            if (!wet || !seen || Time.time < m_next[i])
             {
                 continue;
             }

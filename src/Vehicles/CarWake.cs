@@ -83,10 +83,10 @@ namespace YabbaDabbaDoo.Vehicles
 
             // Horizontal ground speed, whatever the direction of travel; a car sliding sideways
             // counts as moving.
-            float reversing = new Vector2(velocity.x, velocity.z).magnitude;
+            float flatSpeed = new Vector2(velocity.x, velocity.z).magnitude;
             // Two thresholds so the line does not flicker on and off near one speed: it starts
             // above 0.8 and only stops once below 0.5.
-            m_moving = reversing > (m_moving ? StopsAt : StartsAt);
+            m_moving = flatSpeed > (m_moving ? StopsAt : StartsAt);
 
             // Only in the shallows. The boat's own wake carries the car through deeper water.
             float radius = m_car.m_wheelRadius * transform.lossyScale.y;
@@ -162,14 +162,14 @@ namespace YabbaDabbaDoo.Vehicles
                     else
                     {
                         Point last = strip.Points[count - 1];
-                        float ground = Vector3.Distance(last.At, at);
+                        float gap = Vector3.Distance(last.At, at);
 
                         // A new stamp only once the hub has moved far enough.
-                        if (ground >= Spacing)
+                        if (gap >= Spacing)
                         {
                             strip.Points.Add(new Point
                             {
-                                At = at, Side = side, Born = now, Along = last.Along + ground
+                                At = at, Side = side, Born = now, Along = last.Along + gap
                             });
                             // Caps the strip at 160 points; at 0.3 m apart that is about 48 m of
                             // line, so the oldest point goes even if it has not yet expired.
@@ -306,7 +306,7 @@ namespace YabbaDabbaDoo.Vehicles
 
             // Built from the first particle material the first car carries, so every later car
             // shares that car's look.
-            s_material = Glass(car);
+            s_material = ParticleMaterial(car);
             s_material.name = "ydd_wake";
 
             // A soft foam texture in place of the particle one.
@@ -317,7 +317,7 @@ namespace YabbaDabbaDoo.Vehicles
             return s_material;
         }
 
-        internal static Material Glass(FlintstoneCar car)
+        internal static Material ParticleMaterial(FlintstoneCar car)
         {
             Material seed = null;
             foreach (ParticleSystemRenderer renderer in car.GetComponentsInChildren<ParticleSystemRenderer>(true))
@@ -349,8 +349,8 @@ namespace YabbaDabbaDoo.Vehicles
         {
             // Fixed seed, so the foam looks the same every time and on every client.
             System.Random rnd = new System.Random(11);
-            float[,] along = Grid(rnd, 8, 4);
-            float[,] across = Grid(rnd, 32, 8);
+            float[,] coarse = Grid(rnd, 8, 4);
+            float[,] fine = Grid(rnd, 32, 8);
 
             Color32[] pixels = new Color32[128 * 32];
             for (int y = 0; y < 32; y++)
@@ -359,7 +359,7 @@ namespace YabbaDabbaDoo.Vehicles
                 float level = (y + 0.5f) / 32f;
 
                 // Soft at both edges, a little thinner in the middle.
-                float canals =
+                float edges =
                     Mathf.Pow(Mathf.Sin(Mathf.PI * level), 0.5f)
                     * (0.55f + 0.45f * Mathf.Pow(Mathf.Abs(level * 2f - 1f), 1.5f));
 
@@ -368,13 +368,13 @@ namespace YabbaDabbaDoo.Vehicles
                     float u = (x + 0.5f) / 128f;
 
                     // Two grids of noise, one coarse and one fine.
-                    float noise = 0.6f * Sample(along, u, level) + 0.4f * Sample(across, u, level);
+                    float noise = 0.6f * Sample(coarse, u, level) + 0.4f * Sample(fine, u, level);
 
                     // Thresholded, so the wake is a pattern of threads with soft gaps between them
                     // rather than a uniform haze.
                     noise = Mathf.Clamp01((noise - 0.25f) * 1.8f);
 
-                    float alpha = Mathf.Clamp01(canals * (0.25f + 0.75f * noise));
+                    float alpha = Mathf.Clamp01(edges * (0.25f + 0.75f * noise));
                     pixels[y * 128 + x] = new Color32(255, 255, 255, (byte)(alpha * 255f));
                 }
             }

@@ -41,11 +41,11 @@ internal static class ControlsHint
         TMP_Text label = MessageHud.instance.m_messageText;
         // The hud has no queue of its own to ask, so seeing our text in its label is the only sign
         // that the hint is up.
-        bool history = label != null && label.text == s_text;
+        bool onScreen = label != null && label.text == s_text;
 
         if (!s_showing)
         {
-            if (history)
+            if (onScreen)
             {
                 // It reached the message hud; its time starts now.
                 s_showing = true;
@@ -64,7 +64,7 @@ internal static class ControlsHint
         Player player = Player.m_localPlayer;
         bool driving = player != null && player.GetDoodadController() is FlintstoneCar;
         // Another message took the label, so the fade is left to that one.
-        if (!history)
+        if (!onScreen)
         {
             s_text = null;
             return;
