@@ -220,12 +220,12 @@ internal static class CarPrefab
       Object.DestroyImmediate(chair);
     }
 
-    Rigidbody body2 = car.AddComponent<Rigidbody>();
-    body2.mass = 600f;
-    body2.useGravity = true;
-    body2.isKinematic = false;
-    body2.collisionDetectionMode = CollisionDetectionMode.Discrete;
-    body2.interpolation = RigidbodyInterpolation.Interpolate;
+    Rigidbody rigidbody = car.AddComponent<Rigidbody>();
+    rigidbody.mass = FlintstoneCar.Mass;
+    rigidbody.useGravity = true;
+    rigidbody.isKinematic = false;
+    rigidbody.collisionDetectionMode = CollisionDetectionMode.Discrete;
+    rigidbody.interpolation = RigidbodyInterpolation.Interpolate;
 
     ZSyncTransform sync = car.AddComponent<ZSyncTransform>();
     sync.m_syncPosition = sync.m_syncRotation = sync.m_syncBodyVelocity = true;
@@ -460,33 +460,33 @@ internal static class CarPrefab
 
     // The car's own material is the fallback when the cauldron chain is not found.
     source ??= YabbaDabbaDooMod.ydd.LoadAsset<Material>("flintstone_car");
-    Material material2 = source != null ? new Material(source) : new Material(Shader.Find("Standard"));
-    material2.name = "ydd_lens";
-    material2.color = colour;
-    if (material2.HasProperty("_MainTex"))
+    Material lens = source != null ? new Material(source) : new Material(Shader.Find("Standard"));
+    lens.name = "ydd_lens";
+    lens.color = colour;
+    if (lens.HasProperty("_MainTex"))
     {
-      material2.mainTexture = null;
+      lens.mainTexture = null;
     }
 
     foreach (string map in new[] { "_BumpMap", "_MetallicGlossMap", "_EmissionMap", "_DetailAlbedoMap", "_DetailNormalMap", "_OcclusionMap" })
     {
-      if (material2.HasProperty(map))
+      if (lens.HasProperty(map))
       {
-        material2.SetTexture(map, null);
+        lens.SetTexture(map, null);
       }
     }
-    if (material2.HasProperty("_Glossiness"))
+    if (lens.HasProperty("_Glossiness"))
     {
-      material2.SetFloat("_Glossiness", 0.7f);
+      lens.SetFloat("_Glossiness", 0.7f);
     }
-    if (material2.HasProperty("_ValueNoise"))
+    if (lens.HasProperty("_ValueNoise"))
     {
-      material2.SetFloat("_ValueNoise", 0f);
+      lens.SetFloat("_ValueNoise", 0f);
     }
     // Emission is forced on so the lens glows in its colour.
-    material2.EnableKeyword("_EMISSION");
+    lens.EnableKeyword("_EMISSION");
 
-    return material2;
+    return lens;
   }
 
   // Re-parent a wheel under its own axle object, at the axle's position, keeping its world pose.

@@ -184,12 +184,12 @@ namespace YabbaDabbaDoo.Car
             m_frontRest = m_frontAxle.localPosition;
             m_backRest = m_backAxle.localPosition;
             // the four spring mounts, either side of each axle, a little above it
-            Vector3 outset = Vector3.up * 0.175f;
+            Vector3 up = Vector3.up * 0.175f;
             // Order is front right, front left, back right, back left. m_compress uses the same
             // index.
             m_mounts = new Vector3[] {
-                m_frontRest + Vector3.right * m_halfTrack + outset, m_frontRest - Vector3.right * m_halfTrack + outset,
-                m_backRest + Vector3.right * m_halfTrack + outset, m_backRest - Vector3.right * m_halfTrack + outset };
+                m_frontRest + Vector3.right * m_halfTrack + up, m_frontRest - Vector3.right * m_halfTrack + up,
+                m_backRest + Vector3.right * m_halfTrack + up, m_backRest - Vector3.right * m_halfTrack + up };
 
             m_body.mass = Mass;
             m_body.linearDamping = 0.02f; m_body.angularDamping = 2f;
@@ -631,13 +631,13 @@ namespace YabbaDabbaDoo.Car
             float r = Mathf.Min(0.18f, m_wheelRadius * 0.5f);     // the radius of the sphere swept for the ground
             // The reach below each mount: 0.35 + 0.45 + 0.575 = 1.375 with the defaults. The
             // ground counts as touching within this distance.
-            float tyreProfile = Travel + 0.45f + m_wheelRadius;      // how far below the mount the ground can be reached
+            float reach = Travel + 0.45f + m_wheelRadius;      // how far below the mount the ground can be reached
             // Stiffness is set so the four springs hold the car at half travel. For 600 kg: 5886 N
             // / (4 × 0.175 m) ≈ 8409 N/m, which gives 1471.5 N per spring at 0.175 m.
             float stiffness = m_body.mass * -Physics.gravity.y / (n * Travel * 0.5f);
             // The damping coefficient per corner is 2 × 0.45 × sqrt(k × m/4) ≈ 1011 N·s/m with the
             // defaults. That is 0.45 of critical damping.
-            float spring2d = 2f * Damping * Mathf.Sqrt(stiffness * m_body.mass / n);
+            float damping = 2f * Damping * Mathf.Sqrt(stiffness * m_body.mass / n);
             // Called before the casts so newly reached small things are ignored by collisions, as
             // they already are by the ground casts.
             ClearSmallThings();     // small loose things nearby are not ground
@@ -653,7 +653,7 @@ namespace YabbaDabbaDoo.Car
                 float floorDist = float.MaxValue;
                 Vector3 floorNormal = Vector3.up;
                 bool floorIsWater = false;
-                if (CastToGround(mount, r, -t.up, tyreProfile - r, out RaycastHit hit)) { floorDist = hit.distance + r; floorNormal = hit.normal; }
+                if (CastToGround(mount, r, -t.up, reach - r, out RaycastHit hit)) { floorDist = hit.distance + r; floorNormal = hit.normal; }
                 // the tyre's round profile ahead of and behind the contact, so bumps are met before they're under it
                 for (int k = 0; k < s_rollerProfile.Length; k++)
                 {
@@ -661,7 +661,7 @@ namespace YabbaDabbaDoo.Car
                     // The height of the tyre's arc at that distance ahead of the contact. At 0.45
                     // of the radius, with a 0.575 radius, that is 0.0615.
                     float lift = m_wheelRadius - Mathf.Sqrt(m_wheelRadius * m_wheelRadius - ahead * ahead);
-                    if (CastToGround(mount + t.forward * ahead, r, -t.up, tyreProfile - r, out RaycastHit ripple) && ripple.distance + r + lift < floorDist)
+                    if (CastToGround(mount + t.forward * ahead, r, -t.up, reach - r, out RaycastHit ripple) && ripple.distance + r + lift < floorDist)
                         if (floorDist == float.MaxValue || floorDist - (ripple.distance + r + lift) < m_wheelRadius * 0.9f)
                         { floorDist = ripple.distance + r + lift; floorNormal = ripple.normal; }
                 }
@@ -672,13 +672,13 @@ namespace YabbaDabbaDoo.Car
                     // spring axis.
                     float surface = Floating.GetWaterLevel(mount, ref m_water) - m_wheelRadius * 0.5f;
                     float over = (mount.y - surface) / Mathf.Max(0.3f, t.up.y);
-                    if (over < floorDist && over < tyreProfile) { floorDist = over; floorNormal = Vector3.up; floorIsWater = true; }
+                    if (over < floorDist && over < reach) { floorDist = over; floorNormal = Vector3.up; floorIsWater = true; }
                 }
-                bool touches = floorDist < tyreProfile;
+                bool touches = floorDist < reach;
                 if (touches)
                 {
                     // a spring that was already pressed may only press further at a limited rate
-                    float compression = Mathf.Clamp(tyreProfile - floorDist, 0f, Travel + 0.45f);
+                    float compression = Mathf.Clamp(reach - floorDist, 0f, Travel + 0.45f);
                     // Only a spring that was already touching is rate limited. A tyre just landing
                     // takes its full compression at once.
                     if (compression > m_compress[i] && m_compress[i] > 0f)
@@ -688,7 +688,7 @@ namespace YabbaDabbaDoo.Car
                     float closing = Vector3.Dot(m_body.GetPointVelocity(contact), t.up); // for damping
                     // Damping uses the contact's velocity along the car's up axis. The result is
                     // clamped at 0, so a spring never pulls the car down.
-                    float f = Mathf.Clamp(stiffness * compression - spring2d * closing, 0f, maxForce);
+                    float f = Mathf.Clamp(stiffness * compression - damping * closing, 0f, maxForce);
                     m_body.AddForceAtPosition(t.up * f, contact);
                     on++; push += floorNormal; if (floorIsWater) onWater++;
                 }
@@ -727,8 +727,8 @@ namespace YabbaDabbaDoo.Car
             m_airTime = 0f;
 
             // ---- driving, in the ground's own plane ----
-            Vector3 neutralDir = Vector3.ProjectOnPlane(t.forward, contactNormal);
-            Vector3 along = neutralDir.normalized;
+            Vector3 flat = Vector3.ProjectOnPlane(t.forward, contactNormal);
+            Vector3 along = flat.normalized;
             Vector3 across = Vector3.Cross(contactNormal, along);
             Vector3 v = m_body.linearVelocity;
             float vForward = Vector3.Dot(v, along), vSide = Vector3.Dot(v, across);
@@ -740,13 +740,13 @@ namespace YabbaDabbaDoo.Car
             if (driven) Smash(vForward);
 
             // along: where it's trying to go, and how hard it's trying
-            float topSpeed = (wet ? WaterSpeed : 1f) * MainConfig.cruiseSpeed.Value, topRun = (wet ? WaterSpeed : 1f) * MainConfig.runSpeed.Value;
+            float cruise = (wet ? WaterSpeed : 1f) * MainConfig.cruiseSpeed.Value, topRun = (wet ? WaterSpeed : 1f) * MainConfig.runSpeed.Value;
             float accel = MainConfig.acceleration.Value;
             float target, rate;
             // Without a driver the car brakes at 12 m/s², so an abandoned car does not roll away.
             if (!driven) { target = 0f; rate = 12f; }
             else if (inHandbrake) { target = 0f; rate = HandbrakeStop * (wet ? 0.5f : 1f); }                         // handbrake (slower in the water)
-            else if (inThrottle > 0.1f) { target = (inRun ? topRun : topSpeed) * inThrottle; rate = vForward < target ? accel : accel * 1.5f; }  // W
+            else if (inThrottle > 0.1f) { target = (inRun ? topRun : cruise) * inThrottle; rate = vForward < target ? accel : accel * 1.5f; }  // W
             else if (inThrottle < -0.1f || inBrake) { target = vForward > 1f ? 0f : -MainConfig.reverseSpeed.Value * Mathf.Max(0.3f, -inThrottle); rate = vForward > 0f ? accel * 2f : accel * 0.6f; } // S / braking
             else { target = 0f; rate = MainConfig.coasting.Value; }                                       // let go: roll to a stop
             // uphill: extra power against gravity, fading out above the steepest climbable slope
@@ -755,8 +755,8 @@ namespace YabbaDabbaDoo.Car
             {
                 float slope = Vector3.Angle(contactNormal, Vector3.up);
                 // 1 up to 45 degrees, 0.5 at 56.25 degrees, 0 at 67.5 degrees and steeper.
-                float maxable = 1f - Mathf.Clamp01((slope - SteepestClimb) / 22.5f);
-                rate += resolved * MainConfig.hillPower.Value * maxable;
+                float assist = 1f - Mathf.Clamp01((slope - SteepestClimb) / 22.5f);
+                rate += resolved * MainConfig.hillPower.Value * assist;
             }
             float forward = Mathf.MoveTowards(vForward, target, rate * dt * contactShare);
             float cap = Mathf.Max(Mathf.Abs(vForward), Mathf.Abs(target));
@@ -765,17 +765,17 @@ namespace YabbaDabbaDoo.Car
             forward = Mathf.Clamp(forward, -cap, cap);
 
             // sideways: full grip normally, less with the handbrake pulled
-            float crossing = Mathf.Sqrt(vForward * vForward + vSide * vSide);
-            float slideTarget = inHandbrake ? Mathf.Clamp01((crossing - SlideFrom) / SlideFull) : 0f;
+            float sliding = Mathf.Sqrt(vForward * vForward + vSide * vSide);
+            float slideTarget = inHandbrake ? Mathf.Clamp01((sliding - SlideFrom) / SlideFull) : 0f;
             // The slide builds at 4 per second and recovers at 1.5 per second.
             m_slide = Mathf.MoveTowards(m_slide, slideTarget, (slideTarget > m_slide ? 4f : 1.5f) * dt);
-            float engineered = Mathf.Lerp(MainConfig.grip.Value, MainConfig.slideGrip.Value, m_slide);
+            float grip = Mathf.Lerp(MainConfig.grip.Value, MainConfig.slideGrip.Value, m_slide);
             // Sideways speed decays exponentially. Without a driver it decays four times as fast,
             // so a parked car does not drift on a slope.
-            float side = vSide * Mathf.Exp(-engineered * (wet ? WaterGrip : 1f) * dt * contactShare * (driven ? 1f : 4f));
+            float side = vSide * Mathf.Exp(-grip * (wet ? WaterGrip : 1f) * dt * contactShare * (driven ? 1f : 4f));
 
             // turning: the circle widens with speed and tightens while sliding; at a standstill it still turns in place
-            float turnSpeed = Mathf.Lerp(Mathf.Abs(vForward), crossing, m_slide);
+            float turnSpeed = Mathf.Lerp(Mathf.Abs(vForward), sliding, m_slide);
             // Turning circle grows from 3.5 m at a standstill to 8.75 m at the run speed. A
             // handbrake slide then pulls it toward 2.8 m.
             float radiusWanted = Mathf.Lerp(MinRadius, 8.75f, Mathf.Clamp01(turnSpeed / Mathf.Max(1f, topRun)));
@@ -794,10 +794,10 @@ namespace YabbaDabbaDoo.Car
             m_body.angularVelocity += contactNormal * (yawChange - spin);
 
             Vector3 next = v + along * (forward - vForward) + across * (side - vSide);
-            float decouple = Mathf.Lerp(1f, 0.15f, m_slide);
+            float traction = Mathf.Lerp(1f, 0.15f, m_slide);
             // The velocity is turned with the body so the car goes where it points. While sliding
             // only 15% of the turn is carried into the velocity, which leaves it drifting.
-            m_body.linearVelocity = Quaternion.AngleAxis(yawChange * Mathf.Rad2Deg * dt * decouple, contactNormal) * next;
+            m_body.linearVelocity = Quaternion.AngleAxis(yawChange * Mathf.Rad2Deg * dt * traction, contactNormal) * next;
         }
 
         // knock small trees, bushes and rocks down as the car goes through them (high speed only, a little cooldown)
@@ -935,13 +935,13 @@ namespace YabbaDabbaDoo.Car
             if (s_small.Count > 2048) s_small.Clear();
             Vector3 bounds = part.bounds.size;
             // The scale used is this car's, but the cached answer is shared by every car.
-            float standsUp = Mathf.Max(0.1f, transform.lossyScale.y);
+            float scale = Mathf.Max(0.1f, transform.lossyScale.y);
             // Terrain, anything with a rigidbody, anything on a Heightmap and building pieces are
             // never small, however tiny their bounds.
             answer = !(part is TerrainCollider)
                 && part.attachedRigidbody == null
-                && bounds.y < SmallHeight * standsUp
-                && Mathf.Max(bounds.x, bounds.z) < SmallWidth * standsUp
+                && bounds.y < SmallHeight * scale
+                && Mathf.Max(bounds.x, bounds.z) < SmallWidth * scale
                 && part.GetComponentInParent<Heightmap>() == null
                 && part.GetComponentInParent<Piece>() == null;
             s_small[part] = answer;
